@@ -204,6 +204,24 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
 
     private IEnumerable<AnalyticsFilterOperator> AllowedFilterOperators => FilterOperatorsFor(_filterEditor?.FieldType ?? AnalyticsFieldType.Text);
 
+    /// <summary>
+    /// The comparisons a specific condition offers for a field type; the first is the default.
+    /// </summary>
+    private static IEnumerable<AnalyticsFilterOperator> FilterOperatorsFor(AnalyticsFieldType fieldType) => fieldType switch
+    {
+        AnalyticsFieldType.Number or AnalyticsFieldType.Date or AnalyticsFieldType.DateTime =>
+        [
+            AnalyticsFilterOperator.Equals, AnalyticsFilterOperator.NotEquals, AnalyticsFilterOperator.GreaterThan, AnalyticsFilterOperator.GreaterThanOrEqualTo,
+            AnalyticsFilterOperator.LessThan, AnalyticsFilterOperator.LessThanOrEqualTo, AnalyticsFilterOperator.IsEmpty, AnalyticsFilterOperator.IsNotEmpty
+        ],
+        AnalyticsFieldType.Boolean => [AnalyticsFilterOperator.Equals, AnalyticsFilterOperator.NotEquals, AnalyticsFilterOperator.IsEmpty, AnalyticsFilterOperator.IsNotEmpty],
+        _ =>
+        [
+            AnalyticsFilterOperator.Equals, AnalyticsFilterOperator.NotEquals, AnalyticsFilterOperator.Contains, AnalyticsFilterOperator.StartsWith,
+            AnalyticsFilterOperator.IsEmpty, AnalyticsFilterOperator.IsNotEmpty
+        ]
+    };
+
     private void NormalizeFilterOperator()
     {
         if (_filterEditor is null)

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using Cyrodor.Analytics.Blazor.Services;
 using Cyrodor.Analytics.Contracts;
 using System.Net.Http.Json;
 using System.Text.Json;

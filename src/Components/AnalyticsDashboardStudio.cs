@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Cyrodor.Analytics.Contracts;
-using Cyrodor.Analytics.Core;
 using Cyrodor.Analytics.Core.DashboardFilters;
 
 namespace Cyrodor.Analytics.Blazor.Components;

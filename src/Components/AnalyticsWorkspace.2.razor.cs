@@ -10,7 +10,7 @@ public partial class AnalyticsWorkspace
     {
         // The preview query's own start index wins; the series minimum is only a fallback, and
         // with no series at 1 or above it falls back to 1.
-        int previousIndex = _previewQuery.QueryValueStartIndex()
+        int previousIndex = AnalyticsChartDataValidation.QueryValueStartIndex(_previewQuery)
             ?? _presentation.Series.Where(static series => series.SelectionIndex >= 1)
             .Select(static series => series.SelectionIndex).DefaultIfEmpty(1).Min();
         // Only 1 or 2 can be the old first value slot, so any other index is pulled into that
@@ -77,7 +77,7 @@ public partial class AnalyticsWorkspace
             && _additionalMeasures.Count == 0)
             throw new AnalyticsClientException(Text("Choose at least one column to display inside each group.",
                 "اختر عموداً واحداً على الأقل لعرضه داخل كل مجموعة."));
-        if (!HasPointActions && _presentation.Drilldown.Mode != AnalyticsPointActionMode.None)
+        if (!HasPointActions && _presentation.Drilldown.Mode != AnalyticsDrilldownMode.None)
             throw new AnalyticsClientException(Text("This chart has no selectable category. Clear its click action.",
                 "هذا الرسم لا يحتوي فئة قابلة للاختيار. امسح إجراء النقر."));
         if (_chartKind == AnalyticsChartKind.Gauge)
@@ -218,13 +218,13 @@ public partial class AnalyticsWorkspace
     }
 
     private AnalyticsDashboardFilter SeriesFilterControl(FilterEditor filter) => new(filter.Id, Text("Value", "القيمة"),
-        Field: null,
+        NameAr: null,
         Mode: AnalyticsDashboardFilterMode.Cross,
-        TargetSectionKey: null,
-        ValueType: SeriesFilterType(filter),
+        MatchColumn: null,
+        FieldType: SeriesFilterType(filter),
         Operator: filter.Operator,
         Targets: [],
-        Reference: null,
+        MatchTable: null,
         ControlKind: filter.Operator is AnalyticsFilterOperator.In or AnalyticsFilterOperator.NotIn
             || IsReferenceFilter(filter) && filter.Operator is AnalyticsFilterOperator.Equal or AnalyticsFilterOperator.NotEqual
                 ? AnalyticsFilterControlKind.SearchableList : AnalyticsFilterControlKind.CheckboxList,

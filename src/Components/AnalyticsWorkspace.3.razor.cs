@@ -10,93 +10,15 @@ namespace Cyrodor.Analytics.Blazor.Components;
 
 public partial class AnalyticsWorkspace : ComponentBase
 {
-    /// <summary>
-    /// This is a pickable field: a catalog column together with its table, under a key and a label,
-    /// with flags for type-specific calculations and relationship fields.
-    /// </summary>
-    private sealed class FieldOption
-    {
-        public string Key { get; init; } = "";
-        public string Label { get; init; } = "";
-        public AnalyticsTable Table { get; init; } = null!;
-        public AnalyticsColumn Column { get; init; } = null!;
-        public bool IsRelationship { get; init; }
-        public bool IsNumeric { get; init; }
-        public bool IsDate { get; init; }
-    }
 
-    /// <summary>
-    /// This is a field offered by a replacement chart as a target for the clicked value, with the
-    /// value type the filter will use.
-    /// </summary>
-    private sealed class ReplacementFieldOption
-    {
-        public string Key { get; init; } = "";
-        public string Label { get; init; } = "";
-        public string TargetFieldName { get; init; } = "";
-        public AnalyticsFilterValueType ValueType { get; init; }
-    }
 
     /// <summary>
     /// This is an alias and label pair used to choose which earlier table a join starts from.
     /// </summary>
     private sealed record TableAliasOption(string Alias, string Label);
 
-    private sealed class JoinEditor
-    {
-        public AnalyticsTableId TableId { get; set; }
-        /// <summary>
-        /// The alias names this join's table. The connection selector's element id is built from
-        /// it, so aliases need to be unique among joins.
-        /// </summary>
-        public string Alias { get; set; } = "j0";
-        public string LeftAlias { get; set; } = "";
-        public string LeftColumn { get; set; } = "";
-        public string RightTableKey { get; set; } = "";
-        public string RightColumn { get; set; } = "";
-        public AnalyticsJoinKind Kind { get; set; } = AnalyticsJoinKind.Inner;
-        /// <summary>
-        /// Set for a connection taken from a database relationship. When false, the join was set up
-        /// by hand.
-        /// </summary>
-        public bool IsSuggested { get; set; }
-        /// <summary>
-        /// Set while the tables have several possible links and none has been chosen. In that state
-        /// the Easy view prompts for one.
-        /// </summary>
-        public bool NeedsConnectionChoice { get; set; }
-    }
 
-    private sealed class FilterEditor
-    {
-        /// <summary>
-        /// The Id is fixed when the editor is created and never changes. It keeps the identity of a
-        /// filter's value picker stable while its row stays on screen.
-        /// </summary>
-        public Guid Id { get; } = Guid.NewGuid();
-        public string FieldKey { get; set; } = "";
-        public AnalyticsFilterOperator Operator { get; set; } = AnalyticsFilterOperator.Equal;
-        public string Value { get; set; } = "";
-        public List<string> Values { get; set; } = new();
-    }
 
-    private sealed class MeasureEditor
-    {
-        /// <summary>
-        /// A null or empty field key means the series counts rows.
-        /// </summary>
-        public string? FieldKey { get; set; }
-        public AnalyticsCalculation Calculation { get; set; } = AnalyticsCalculation.Sum;
-        public string Name { get; set; } = "";
-        public string Color { get; set; } = "";
-        public AnalyticsSeriesType SeriesType { get; set; } = AnalyticsSeriesType.Column;
-        /// <summary>
-        /// 0 selects the primary axis and 1 the secondary axis, matching the axis selector's
-        /// options.
-        /// </summary>
-        public int YAxis { get; set; }
-        public List<FilterEditor> Filters { get; } = new();
-    }
 
     private sealed class DrillLevelEditor
     {
@@ -108,32 +30,11 @@ public partial class AnalyticsWorkspace : ComponentBase
         public string FieldKey { get; set; } = "";
     }
 
-    [Inject] private IAnalyticsQueryClient SharedAnalyticsQueryClient { get; set; } = null!;
-    [Inject] private IAnalyticsChartWriteClient? SharedAnalyticsChartReadClient { get; set; }
-    [Inject] private IAnalyticsChartWriteClient? SharedAnalyticsChartWriteClient { get; set; }
-    [Inject] private AnalyticsEditingMode SharedEditingMode { get; set; } = null!;
 
-    [Parameter] public IAnalyticsChartWriteClient? ChartWriteClient { get; set; }
 
     [Parameter] public Guid? ChartId { get; set; }
     [Parameter] public EventCallback<Guid> ChartIdChanged { get; set; }
     [Parameter] public EventCallback OnSaved { get; set; }
-    [Parameter] public string Title { get; set; } = "Visual analytics";
-    private IAnalyticsQueryClient QueryClient => SharedAnalyticsQueryClient;
-    private bool CanSaveCharts => ChartWriteClient is not null;
-    private bool OperateDirectly => SharedEditingMode.IsEditMode;
-    /// <summary>
-    /// Charts are read through the first client available, checked in this order: the injected read
-    /// client, the injected write client, then the ChartWriteClient parameter.
-    /// </summary>
-    private IAnalyticsChartWriteClient? ActiveChartReadClient =>
-        SharedAnalyticsChartReadClient ?? SharedAnalyticsChartWriteClient ?? ChartWriteClient;
-    /// <summary>
-    /// Writes prefer the injected client and fall back to the parameter. With neither, saving is
-    /// refused.
-    /// </summary>
-    private IAnalyticsChartWriteClient? ActiveChartWriteClient =>
-        SharedAnalyticsChartWriteClient ?? ChartWriteClient;
 
     /// <summary>
     /// Only non-blank reference values are kept, trimmed, and in their original row order.
@@ -143,90 +44,17 @@ public partial class AnalyticsWorkspace : ComponentBase
         .Select(row => row.Value!.Trim())
         .ToArray();
 
-    private AnalyticsCatalog? _catalog;
     private AnalyticsChartSummary? _selectedChart;
-    private AnalyticsDataFrame? _frame;
-    private AnalyticsQuery? _previewQuery;
-    private AnalyticsChartKind _chartKind = AnalyticsChartKind.Column;
-    private string? _categoryFieldKey;
-    private string? _relationshipTargetFieldKey;
-    private string? _splitFieldKey;
-    private string? _valueFieldKey;
-    private AnalyticsCalculation _calculation = AnalyticsCalculation.Sum;
     private readonly List<AnalyticsReferenceValue> _referenceRows = new();
-    private string _paletteText = "";
-    private readonly List<JoinEditor> _joins = new();
-    private readonly List<FilterEditor> _filters = new();
-    private readonly List<FilterEditor> _primaryFilters = new();
-    private readonly List<MeasureEditor> _additionalMeasures = new();
-    private readonly List<DrillLevelEditor> _drillLevels = new();
-    private AnalyticsQueryState? _previewState;
-    /// <summary>
-    /// Each successful preview pushes the one before it. Back pops the newest entry, and
-    /// ClearPreview empties the stack.
-    /// </summary>
-    private readonly List<PreviewState> _previewHistory = new();
-    private bool _loadingCatalog;
-    private bool _loadingChart;
-    private bool _runningQuery;
     private bool _isPreviewRestoring;
-    private bool _isAdvancedMode;
-    private bool _savingChart;
-    private string? _error;
-    private string? _previewNotice;
-    private Guid? _selectedChartId;
-    private string _tableSearch = "";
-    private string _sourceTableKey = "";
-    private string _chartSearch = "";
-    private string _chartTitle = "";
-    private string _primarySeriesName = "";
-    private string _categoryColumnName = "";
-    private string _valueColumnName = "";
-    private string? _replacementFieldKey;
-    /// <summary>
-    /// Sorting starts on the category. Charts without one do not list that option.
-    /// </summary>
-    private string _sortBy = "Category";
-    private bool _sortDescending;
-    private int _resultLimit = 50;
-    private AnalyticsChartPresentation _presentation = new();
-    private string _activeSection = "data";
     /// <summary>
     /// This value is part of the key of each reference filter picker. Changing it forces those
     /// pickers to be rebuilt.
     /// </summary>
     private int _referenceLabelVersion;
     private readonly Dictionary<Guid, string?> _catalogFieldKindOverrides = new();
-    private readonly Dictionary<string, ElementReference> _sectionTabs = new(StringComparer.Ordinal);
 
-    /// <summary>
-    /// This order is the order in the condition dropdown for non-reference fields.
-    /// </summary>
-    private static readonly AnalyticsFilterOperator[] FilterOperators =
-    [
-        AnalyticsFilterOperator.Equal,
-        AnalyticsFilterOperator.NotEqual,
-        AnalyticsFilterOperator.Contains,
-        AnalyticsFilterOperator.GreaterThanOrEqual,
-        AnalyticsFilterOperator.LessThanOrEqual,
-        AnalyticsFilterOperator.IsPresent,
-        AnalyticsFilterOperator.IsEmpty,
-        AnalyticsFilterOperator.Any,
-        AnalyticsFilterOperator.NotAny,
-        AnalyticsFilterOperator.Between
-    ];
 
-    /// <summary>
-    /// This is a snapshot taken for Back. It holds the executed query, the captured state and the
-    /// editor lists in effect when the preview was shown.
-    /// </summary>
-    private sealed record PreviewState(
-        AnalyticsQuery Query,
-        AnalyticsQueryState State,
-        IReadOnlyList<FilterEditor> PrimaryFilters,
-        IReadOnlyList<FilterEditor> Filters,
-        IReadOnlyList<MeasureEditor> AdditionalMeasures,
-        IReadOnlyList<DrillLevelEditor> DrillLevels);
 
     /// <summary>
     /// The catalog has to load before anything else renders. The builder stays in its loading or
@@ -235,261 +63,12 @@ public partial class AnalyticsWorkspace : ComponentBase
     protected override async Task OnInitializedAsync() =>
         await LoadCatalogAsync();
 
-    private async Task LoadCatalogAsync()
-    {
-        // The finally block runs even when the request throws. Defaults are then re-applied to
-        // whatever catalog is held, which stays the previous one if a retry fails, and the preview
-        // and its history are cleared.
-        _loadingCatalog = true;
-        _error = null;
-        // This render runs before the await, so the spinner is drawn while the catalog request is
-        // pending.
-        StateHasChanged();
-        try { _catalog = await QueryClient.GetCatalogAsync(); }
-        catch (Exception ex) { HandleRequestFailure(ex, "This analytics catalog is unavailable."); }
-        finally { _loadingCatalog = false; ApplyDefaults(); ClearPreview(); StateHasChanged(); }
-    }
 
-    private void NewChart()
-    {
-        _selectedChartId = null;
-        _selectedChart = null;
-        // The bound ChartId parameter is cleared locally as well as through ChartIdChanged. This
-        // keeps the two in step before the parent re-renders.
-        ChartId = null;
-        _presentation = new AnalyticsChartPresentation();
-        _error = null;
-        ApplyDefaults();
-        ApplyReferenceRows(null);
-        ClearPreview();
-        // The callback is started without awaiting, so clearing the chart never waits on the
-        // parent. `default` here is Guid.Empty, because the callback is typed EventCallback<Guid>.
-        _ = ChartIdChanged.InvokeAsync(default);
-        StateHasChanged();
-    }
 
-    private async Task SavedChartChangedAsync(ChangeEventArgs args)
-    {
-        // The placeholder option has an empty value, which fails to parse. Choosing it therefore
-        // changes nothing.
-        if (!Guid.TryParse(args.Value?.ToString(), out var id))
-            return;
-        await OpenChartAsync(id);
-    }
 
-    private async Task OpenChartAsync(Guid id)
-    {
-        // This guard stops a second open from starting while one is still loading. The select and
-        // buttons are also disabled during a load.
-        if (_loadingChart) return;
 
-        _loadingChart = true;
-        _error = null;
-        _previewNotice = null;
-        _selectedChartId = id;
-        ChartId = id;
-        ClearPreview();
-        StateHasChanged();
-        try
-        {
-            var client = ActiveChartReadClient
-                ?? throw new InvalidOperationException("Charts cannot be loaded in this environment.");
-            var chart = await client.GetChartAsync(id);
-            // When no chart comes back, the method returns early with the editor contents
-            // untouched. The finally block still resets _loadingChart and re-renders.
-            if (chart is null) return;
-            // The preview is cleared again after the await, which drops any preview state written
-            // while the chart request was pending. The earlier clear only hides the previous
-            // chart's preview during loading.
-            ClearPreview();
-            _selectedChart = new AnalyticsChartSummary(
-                chart.Id,
-                chart.Name,
-                chart.Description,
-                chart.MasterFileId,
-                chart.MasterFileLabel,
-                chart.ChartKind,
-                chart.Scope,
-                chart.CreatedAt,
-                chart.UpdatedAt,
-                chart.NameAr,
-                chart.AccessLevel);
-            // The query is loaded into the editors before the presentation and reference rows are
-            // applied. _presentation is replaced wholesale, with a fresh default when the saved
-            // chart has none.
-            LoadQueryIntoEditor(chart.Query);
-            _presentation = chart.Presentation ?? new AnalyticsChartPresentation();
-            ApplyReferenceRows(chart.Presentation);
-            _chartTitle = chart.Name;
-            // In Advanced mode a chart with no metrics keeps whatever series name is already
-            // typed. Easy mode falls back to the chart's own name instead.
-            _primarySeriesName = _isAdvancedMode
-                ? chart.Query.Metrics.FirstOrDefault()?.Alias ?? _primarySeriesName
-                : chart.Query.Metrics.FirstOrDefault()?.Alias ?? chart.Name;
-            // A chart whose configuration fails its check opens on the Chart tab, so the user
-            // lands where the fix has to be made. Every other chart opens on the Data tab.
-            _activeSection = ChartHasConfigurationError(chart) ? "chart" : "data";
-            // The parent is told about the new id only after the editor has been filled. If the
-            // load throws earlier, no change is reported.
-            await ChartIdChanged.InvokeAsync(id);
-        }
-        catch (Exception ex) { HandleRequestFailure(ex, "This saved chart could not be opened."); }
-        finally
-        {
-            _loadingChart = false;
-            StateHasChanged();
-        }
-    }
 
-    private async Task RunQueryAsync()
-    {
-        if (SourceTable is null) return;
-        _runningQuery = true;
-        _error = null;
-        StateHasChanged();
-        try
-        {
-            var preparedState = PrepareForPreview();
-            // A null state from PrepareForPreview means the configuration cannot run. No request
-            // is sent, and the old preview and its history are cleared rather than left beside an
-            // error.
-            if (preparedState is null)
-            {
-                ClearPreview();
-                _previewNotice = null;
-                _error = "Correct the configuration error before previewing.";
-                return;
-            }
 
-            var query = ExecutableQueryFor(preparedState);
-            var frame = await QueryClient.ExecuteAsync(query);
-            // The current preview is pushed onto the history only after the new query has
-            // succeeded, and before _previewQuery is overwritten. A failed query therefore adds no
-            // Back step, and the pushed entry is the preview the user was looking at.
-            PushCurrentPreview();
-            _previewQuery = query;
-            _previewState = CaptureQueryState();
-            _frame = frame;
-            _previewNotice = null;
-        }
-        catch (Exception ex)
-        {
-            ClearPreview();
-            _previewNotice = null;
-            HandleRequestFailure(ex, "The preview could not be produced.");
-        }
-        finally
-        {
-            _runningQuery = false;
-            StateHasChanged();
-        }
-    }
-
-    private async Task PreviewBackAsync()
-    {
-        // Back is ignored while any query runs, and when there is nothing to go back to.
-        if (_runningQuery || _previewHistory.Count == 0)
-            return;
-
-        _runningQuery = true;
-        _error = null;
-        _previewNotice = null;
-        StateHasChanged();
-        try
-        {
-            // The last history entry is re-executed before it is popped. If the request throws,
-            // the stack stays intact and Back can be retried.
-            var state = _previewHistory[^1];
-            var frame = await QueryClient.ExecuteAsync(state.Query);
-            _previewHistory.RemoveAt(_previewHistory.Count - 1);
-            // _isPreviewRestoring is true only while RestorePreview copies the saved state back
-            // into the editors. The finally block clears it even when the restore throws.
-            _isPreviewRestoring = true;
-            RestorePreview(state.State);
-            _previewQuery = state.Query;
-            _frame = frame;
-        }
-        catch (Exception ex) { HandleRequestFailure(ex, "The previous preview could not be restored."); }
-        finally
-        {
-            _isPreviewRestoring = false;
-            _runningQuery = false;
-            StateHasChanged();
-        }
-    }
-
-    private async Task SaveChartAsync()
-    {
-        // One message covers every missing prerequisite: no write client, no source table, or a
-        // blank title.
-        if (ActiveChartWriteClient is null || SourceTable is null || string.IsNullOrWhiteSpace(_chartTitle))
-        {
-            _error = "Save is unavailable in this environment.";
-            return;
-        }
-        _savingChart = true;
-        _error = null;
-        StateHasChanged();
-        try
-        {
-            var savedState = PrepareForSave();
-            // A null state from PrepareForSave stops the save before any request is made. The
-            // preview is cleared so no frame from older settings stays on screen.
-            if (savedState is null)
-            {
-                ClearPreview();
-                _previewNotice = null;
-                return;
-            }
-
-            var query = ExecutableQueryFor(savedState);
-            _previewQuery = query;
-            _previewState = savedState;
-            // Save re-runs the exact query it is about to store. The frame that is previewed and
-            // passed to QuerySafetyValidator.Runtime therefore comes from the same settings being
-            // saved. If the request throws, SaveChartAsync is never reached.
-            var preview = await QueryClient.ExecuteAsync(query);
-            _frame = preview;
-            _previewNotice = null;
-            var chart = new Cyrodor.Analytics.Contracts.AnalyticsChart(
-                _selectedChartId ?? Guid.Empty,
-                _chartTitle.Trim(),
-                _selectedChart?.Description,
-                null,
-                query.SourceTable.Schema,
-                _chartKind,
-                AnalyticsChartScope.System,
-                DateTime.UtcNow,
-                query,
-                QuerySafetyValidator.Runtime(preview),
-                _presentation,
-                _selectedChart?.NameAr);
-            // The local id and summary are taken from the returned chart, not from the one that
-            // was sent. After the first save of a new chart, later saves therefore carry the
-            // stored id.
-            var saved = await ActiveChartWriteClient.SaveChartAsync(chart);
-            _selectedChartId = saved.Id;
-            _selectedChart = new AnalyticsChartSummary(
-                saved.Id,
-                saved.Name,
-                saved.Description,
-                null,
-                query.SourceTable.Schema,
-                saved.ChartKind,
-                saved.Scope,
-                saved.CreatedAt,
-                saved.UpdatedAt,
-                saved.NameAr,
-                saved.AccessLevel);
-            ChartId = saved.Id;
-            // ChartIdChanged fires before OnSaved, so a parent handling OnSaved already sees the
-            // new id.
-            await ChartIdChanged.InvokeAsync(saved.Id);
-            await OnSaved.InvokeAsync();
-        }
-        catch (Exception ex) { HandleRequestFailure(ex, "This chart could not be saved."); }
-        finally { _savingChart = false; StateHasChanged(); }
-    }
 
     /// <summary>
     /// Clearing the preview also empties the Back history. After a new chart, a chart load or a

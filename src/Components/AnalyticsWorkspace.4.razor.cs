@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Cyrodor.Analytics.Contracts;
-using Cyrodor.Analytics.Core;
 using System.Globalization;
 
 namespace Cyrodor.Analytics.Blazor.Components;
@@ -189,11 +188,6 @@ public partial class AnalyticsWorkspace
         }
     }
     private IEnumerable<AnalyticsCalculation> AllowedCalculations => AllowedCalculationsFor(_valueFieldKey);
-
-    protected override async Task OnInitializedAsync()
-    {
-        await LoadCatalogAsync();
-    }
 
     private async Task LoadCatalogAsync()
     {

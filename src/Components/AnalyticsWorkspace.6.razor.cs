@@ -201,6 +201,18 @@ public partial class AnalyticsWorkspace
         if (!allowed.Contains(measure.Calculation)) measure.Calculation = allowed.First();
     }
 
+    /// <summary>
+    /// A blank field counts rows. Sum and Average need a number field; the first entry is the
+    /// default.
+    /// </summary>
+    private IEnumerable<AnalyticsCalculation> AllowedCalculationsFor(string? fieldKey)
+    {
+        if (string.IsNullOrWhiteSpace(fieldKey)) return [AnalyticsCalculation.Count];
+        return AvailableFields.FirstOrDefault(field => field.Key == fieldKey)?.Column.FieldType == AnalyticsFieldType.Number
+            ? [AnalyticsCalculation.Sum, AnalyticsCalculation.Average, AnalyticsCalculation.Count, AnalyticsCalculation.DistinctCount, AnalyticsCalculation.Min, AnalyticsCalculation.Max]
+            : [AnalyticsCalculation.Count, AnalyticsCalculation.DistinctCount, AnalyticsCalculation.Min, AnalyticsCalculation.Max];
+    }
+
     private void AddMeasure()
     {
         // Table kinds may always add columns. Charts may add series only while CanAddSeries allows

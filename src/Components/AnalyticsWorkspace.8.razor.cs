@@ -1,7 +1,6 @@
 using System.Globalization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using Cyrodor.Analytics.Blazor.Contracts;
 using Cyrodor.Analytics.Core.Drilldown;
 using Cyrodor.Analytics.Contracts;
 
@@ -82,14 +81,14 @@ public partial class AnalyticsWorkspace
     /// </summary>
     private static readonly AnalyticsAxisScale[] ValueScales = [AnalyticsAxisScale.Automatic, AnalyticsAxisScale.Linear, AnalyticsAxisScale.Logarithmic];
     /// <summary>
-    /// The Enum.GetValues arrays are built once per type and list members in declaration order.
+    /// The Enum.GetValues arrays are built once per type and list each value once, in declaration order.
     /// </summary>
-    private static readonly AnalyticsFilterOperator[] FilterOperators = Enum.GetValues<AnalyticsFilterOperator>();
-    private static readonly AnalyticsLegendPosition[] LegendPositions = Enum.GetValues<AnalyticsLegendPosition>();
-    private static readonly AnalyticsAxisScale[] AxisScales = Enum.GetValues<AnalyticsAxisScale>();
-    private static readonly AnalyticsStackingMode[] StackingModes = Enum.GetValues<AnalyticsStackingMode>();
-    private static readonly AnalyticsSeriesType[] SeriesTypes = Enum.GetValues<AnalyticsSeriesType>();
-    private static readonly AnalyticsDrilldownMode[] DrilldownModes = Enum.GetValues<AnalyticsDrilldownMode>();
+    private static readonly AnalyticsFilterOperator[] FilterOperators = Enum.GetValues<AnalyticsFilterOperator>().Distinct().ToArray();
+    private static readonly AnalyticsLegendPosition[] LegendPositions = Enum.GetValues<AnalyticsLegendPosition>().Distinct().ToArray();
+    private static readonly AnalyticsAxisScale[] AxisScales = Enum.GetValues<AnalyticsAxisScale>().Distinct().ToArray();
+    private static readonly AnalyticsStackingMode[] StackingModes = Enum.GetValues<AnalyticsStackingMode>().Distinct().ToArray();
+    private static readonly AnalyticsSeriesType[] SeriesTypes = Enum.GetValues<AnalyticsSeriesType>().Distinct().ToArray();
+    private static readonly AnalyticsDrilldownMode[] DrilldownModes = Enum.GetValues<AnalyticsDrilldownMode>().Distinct().ToArray();
     /// <summary>
     /// These names are the section identifiers, and their order is the order of the editor
     /// sections.
@@ -107,7 +106,7 @@ public partial class AnalyticsWorkspace
     /// automatically, so ChartIcon and ChartName each need a case for it. Otherwise it shows the
     /// column glyph and its raw identifier.
     /// </summary>
-    private static readonly AnalyticsChartKind[] SelectableChartKinds = Enum.GetValues<AnalyticsChartKind>();
+    private static readonly AnalyticsChartKind[] SelectableChartKinds = Enum.GetValues<AnalyticsChartKind>().Distinct().ToArray();
 
     /// <summary>
     /// This is a snapshot of one preview, held on _previewHistory. It keeps BaseQuery and Query as

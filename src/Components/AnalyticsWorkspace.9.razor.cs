@@ -26,10 +26,6 @@ public partial class AnalyticsWorkspace
         public List<FilterEditor> Filters { get; set; } = [];
     }
 
-    private sealed class DrillLevelEditor
-    {
-        public string FieldKey { get; set; } = string.Empty;
-    }
 
     private sealed record ReplacementFieldOption(string Key, string Label, AnalyticsFieldRef Field);
     private sealed record FieldOption(
@@ -45,7 +41,6 @@ public partial class AnalyticsWorkspace
         AnalyticsColumn Column);
 
 
-    private sealed record TableAliasOption(string Alias, string Label);
     private sealed record RelatedTableOption(
         AnalyticsTable Table,
         string LeftAlias,

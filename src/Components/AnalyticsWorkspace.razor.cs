@@ -9,11 +9,10 @@ public partial class AnalyticsWorkspace : ComponentBase
     private bool _legacyMetricCategory;
     private bool _legacyOverallMetric;
     private bool _legacyForceRelationship;
-    private int _referenceLabelVersion;
     private AnalyticsCatalog? _catalog;
     private AnalyticsDataFrame? _frame;
     private AnalyticsQuery? _previewQuery;
-    private PreviewState _previewState;
+    private PreviewState? _previewState;
     private string? _previewNotice;
     private Guid? _selectedChartId;
     private bool _loadingChart;

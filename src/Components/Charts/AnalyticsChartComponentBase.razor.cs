@@ -63,7 +63,7 @@ public abstract class AnalyticsChartComponentBase : ComponentBase
         {
             null => null,
             { ValueKind: JsonValueKind.String } element => element.GetString(),
-            var element => element.GetRawText()
+            { } element => element.GetRawText()
         };
         return code is not null
             && Frame.Columns.ElementAtOrDefault(columnIndex)?.ValueLabels is { } labels

@@ -1,0 +1,17 @@
+using Microsoft.AspNetCore.Components.Rendering;
+using Cyrodor.Analytics.Contracts;
+namespace Cyrodor.Analytics.Blazor.Components.Charts;
+
+/// <summary>Sankey flow chart rendered through the Highcharts renderer.</summary>
+public class SankeyChart : AnalyticsChartComponentBase
+{
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    {
+        builder.OpenComponent<HighchartsChartRenderer>(0);
+        builder.AddComponentParameter(1, "Kind", AnalyticsChartKind.Sankey);
+        builder.AddComponentParameter(2, "Frame", Frame);
+        builder.AddComponentParameter(3, "Title", Title);
+        builder.AddComponentParameter(4, "Presentation", Presentation);
+        builder.CloseComponent();
+    }
+}
