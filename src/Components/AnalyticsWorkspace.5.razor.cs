@@ -89,13 +89,13 @@ public partial class AnalyticsWorkspace : ComponentBase
             _valueFieldKey = SelectionFieldKey(selections.ElementAtOrDefault(0)); _calculation = selections.ElementAtOrDefault(0)?.Calculation ?? AnalyticsCalculation.Sum;
         }
         else if (UsesRelationshipFields)
-        { _categoryFieldKey = SelectionFieldKey(selections.ElementAtOrDefault(0)); _relationshipTargetFieldKey = selections.ElementAtOrDefault(1)?.Calculation == AnalyticsCalculation.Count ? SelectionFieldKey(selections[1]) : string.Empty; _valueFieldKey = SelectionFieldKey(selections.ElementAtOrDefault(2)); _calculation = selections.ElementAtOrDefault(2)?.Calculation ?? AnalyticsCalculation.Sum; }
+        { _categoryFieldKey = SelectionFieldKey(selections.ElementAtOrDefault(0)); _relationshipTargetFieldKey = selections.ElementAtOrDefault(1)?.Calculation == AnalyticsCalculation.None ? SelectionFieldKey(selections[1]) : string.Empty; _valueFieldKey = SelectionFieldKey(selections.ElementAtOrDefault(2)); _calculation = selections.ElementAtOrDefault(2)?.Calculation ?? AnalyticsCalculation.Sum; }
         else
         {
             _categoryFieldKey = SelectionFieldKey(selections.ElementAtOrDefault(0));
-            // The second selection becomes the split field only when it is a Count grouping;
-            // otherwise it is left for the value.
-            if (HasSplitField && selections.ElementAtOrDefault(1)?.Calculation == AnalyticsCalculation.Count)
+            // The second selection becomes the split field only when it is a grouping (no
+            // calculation); otherwise it is left for the value.
+            if (HasSplitField && selections.ElementAtOrDefault(1)?.Calculation == AnalyticsCalculation.None)
                 _splitFieldKey = SelectionFieldKey(selections[1]);
             _valueFieldKey = SelectionFieldKey(selections.ElementAtOrDefault(PrimarySelectionIndex));
             _calculation = selections.ElementAtOrDefault(PrimarySelectionIndex)?.Calculation ?? AnalyticsCalculation.Sum;
