@@ -181,10 +181,11 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
                 : null)
             .Where(item => item is not null)
             .Cast<DashboardItemEditor>()
+            .Distinct()
             .ToList();
-        // The new order is applied only when every current item was matched. Unparseable or
-        // unknown ids are dropped, so a partial list leaves the existing order untouched instead
-        // of losing items.
+        // The new order is applied only when every current item was matched. Unparseable,
+        // unknown or repeated ids are dropped, so a partial list leaves the existing order
+        // untouched instead of losing items.
         if (ordered.Count == _items.Count)
         {
             _items.Clear();

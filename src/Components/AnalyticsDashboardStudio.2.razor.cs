@@ -228,8 +228,9 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
     private void AddLabel()
     {
         var item = DashboardItemEditor.Create(AnalyticsDashboardItemKind.Label, Text("Section label", "عنوان القسم"));
-        // Labels span the full 12-column row.
+        // Labels span the full 12-column row and show their text once, as the label.
         item.Width = 12;
+        item.TitleIsHidden = true;
         _items.Add(item); _selectedItem = item;
     }
     private void AddDivider()

@@ -266,13 +266,14 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
             selectedValues is null ? 50 : 100) { SelectedValues = selectedValues }, ct);
     }
     /// <summary>
-    /// A searchable list and a specific condition are always offered. The range and single-choice
-    /// kinds depend on the field type, and only these two remain when no editor is open.
+    /// Automatic, a searchable list and a specific condition are always offered. The range and
+    /// single-choice kinds depend on the field type, and only these three remain when no editor is open.
     /// </summary>
     private IEnumerable<AnalyticsFilterControlKind> AllowedControlKinds
     {
         get
         {
+            yield return AnalyticsFilterControlKind.Automatic;
             yield return AnalyticsFilterControlKind.SearchableList;
             if (_filterEditor?.FieldType is AnalyticsFieldType.Text or AnalyticsFieldType.Boolean or AnalyticsFieldType.Unknown) yield return AnalyticsFilterControlKind.SingleChoice;
             if (_filterEditor?.FieldType is AnalyticsFieldType.Date or AnalyticsFieldType.DateTime) yield return AnalyticsFilterControlKind.DateRange;
