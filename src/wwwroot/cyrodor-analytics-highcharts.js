@@ -1,43 +1,43 @@
 // Draws the analytics charts with the page's global Highcharts. buildOptions(model) is pure, so it also runs in node.
 const GROUPS = {
-    column: 'column columnchart nestedcolumn waterfall waterfallchart',
-    bar: 'bar barchart rangebarchart',
+    column: 'column columnchart',
+    bar: 'bar barchart',
     line: 'line linechart',
     area: 'area areachart',
     stacked: 'stackedcolumns stackedcolumn stackedbar',
-    columnline: 'columnline columnlinechart columnmap variancebarlinechart',
-    combo: 'combo timeseries',
+    columnline: 'columnline columnlinechart columnmap',
+    combo: 'combo timeseries rangebarchart',
     dual: 'dualaxes dualaxeschart stepline stepchart',
-    pie: 'pie piechart polarpiechart funnel pyramid',
+    pie: 'pie piechart funnel pyramid',
     donut: 'donut donutchart multileveldonut sunburst',
     halfdonut: 'halfdonut semicircledonut semicirclepiechart stockallocation',
-    animatedpie: 'animatedpie animatedpiechart radial',
+    animatedpie: 'animatedpie animatedpiechart radial polarpiechart',
     spider: 'spiderweb radar radarchart',
     ppolar: 'parallelpolar polar',
     apolar: 'advancedpolar advancedpolarchart wind',
-    bubbles: 'packedbubbles packedbubble packedbubblechart bubble bubblechart',
-    sankey: 'sankey chord relationship dependencywheel arcdiagram',
-    force: 'forcebars forcedirected force networkgraph dependencygraph scatter',
+    bubbles: 'packedbubbles packedbubble packedbubblechart bubble bubblechart wordcloud',
+    sankey: 'sankey chord relationship dependencywheel arcdiagram riskheatmap dependencygraph',
+    force: 'forcebars forcedirected force networkgraph scatter',
     bullet: 'bullet bulletchart',
     gauge: 'gauge',
-    barrace: 'barrace barracechart histogram',
-    masterdetail: 'masterdetail timeseriesrange',
-    musical: 'musical spline musicalscore',
-    labeledline: 'labeledline linewithlabels stackedarea streamgraph',
-    labeledcolumns: 'labeledcolumns columnwithlabels boxwhisker',
-    logline: 'logarithmicline logarithmic boxplot',
+    barrace: 'barrace barracechart histogram sequence',
+    masterdetail: 'masterdetail timeseriesrange waterfall waterfallchart',
+    musical: 'musical spline musicalscore variancebarlinechart',
+    labeledline: 'labeledline linewithlabels stackedarea',
+    labeledcolumns: 'labeledcolumns columnwithlabels boxwhisker boxplotgroups violinplotgroups',
+    logline: 'logarithmicline logarithmic boxplot streamgraph',
     sparkline: 'sparkline',
-    world: 'worldmap geomap map',
-    saudi: 'saudiheatmap geoheatmapsaudiarabia heatmap riskheatmap',
+    world: 'worldmap geomap map bubblemap',
+    saudi: 'saudiheatmap geoheatmapsaudiarabia heatmap',
     malaysia: 'malaysiaheatmap geoheatmapmalaysia choropleth',
-    folio: 'folioworldmap foliomap advancedmap bubblemap'
+    folio: 'folioworldmap foliomap advancedmap'
 };
 const FAMILY = Object.fromEntries(Object.entries(GROUPS).flatMap(([family, names]) => names.split(' ').map(name => [name, family])));
 const MAPS = { world: 'custom/world', folio: 'custom/world', saudi: 'countries/sa/sa-all', malaysia: 'countries/my/my-all' };
 const PIES = ['pie', 'donut', 'halfdonut', 'animatedpie'];
 const POLAR = ['spider', 'ppolar', 'apolar'];
 // Default series type per family, and the C# series types that differ from Highcharts names.
-const TYPES = { bar: 'bar', force: 'bar', barrace: 'bar', line: 'line', labeledline: 'line', logline: 'line', sparkline: 'line', masterdetail: 'line', spider: 'line', area: 'area', musical: 'spline', smoothline: 'spline', smootharea: 'areaspline', scatter: 'scatter', column: 'column' };
+const TYPES = { bar: 'bar', force: 'bar', barrace: 'bar', line: 'line', labeledline: 'line', logline: 'line', sparkline: 'line', masterdetail: 'line', spider: 'line', area: 'area', smoothline: 'spline', smootharea: 'areaspline', scatter: 'scatter', column: 'column' };
 const LEGEND = { top: { verticalAlign: 'top' }, left: { align: 'left', verticalAlign: 'middle', layout: 'vertical' }, right: { align: 'right', verticalAlign: 'middle', layout: 'vertical' } };
 const KEYS = ['hc-key', 'iso-a2', 'iso-a3', 'hc-a2', 'postal-code', 'fips', 'hasc', 'name', 'woe-name', 'alt-name'];
 const prune = o => { if (o && typeof o === 'object') for (const k of Object.keys(o)) o[k] === undefined ? delete o[k] : prune(o[k]); return o; };
@@ -53,7 +53,7 @@ export function buildOptions(model) {
     const rows = model.categories.map((label, i) => ({ label, key: model.categoryValues?.[i] ?? label }));
     const split = model.splitCategories, at = new Map(), cats = [];
     const ci = rows.map(r => at.get(r.key) ?? (at.set(r.key, cats.length), cats.push(r) - 1));
-    const pivot = split && !PIES.includes(f) && !MAPS[f] && f !== 'sankey' && f !== 'barrace';
+    const pivot = split && !PIES.includes(f) && !MAPS[f] && !['sankey', 'barrace', 'bubbles'].includes(f);
     const ser = (s, j, vals, name = s.name) => ({ name, t: s.type, j, yAxis: s.yAxis, color: pivot ? undefined : s.color || undefined, visible: s.visible, labels: s.showDataLabels, vals });
     const sers = pivot
         ? model.series.flatMap((s, j) => [...new Set(split)].map(v => ser(s, j, cats.map((_, c) => s.data.find((_, r) => ci[r] === c && split[r] === v) ?? null), model.series.length > 1 ? `${s.name} · ${v}` : v)))
@@ -113,12 +113,18 @@ export function buildOptions(model) {
     if (f === 'gauge') {
         o.pane = { center: ['50%', '75%'], size: '130%', startAngle: -90, endAngle: 90, background: { innerRadius: '60%', outerRadius: '100%', shape: 'arc' } };
         o.yAxis = { ...axis(p.yAxis), min: p.gaugeMinimum ?? 0, max: p.gaugeMaximum ?? undefined, lineWidth: 0, gridLineWidth: 0, minorTickInterval: null, tickAmount: 2, labels: { y: 16 } };
-        o.series = sers.map(s => ({ type: sers.length > 1 ? 'gauge' : 'solidgauge', name: s.name, color: s.color, data: [pt(points[0], s.vals[0])], dataLabels: { formatter: labelOf, borderWidth: 0, y: -24, style: { fontSize: '1.4em' } } }));
+        const solid = sers.length === 1 && points.length === 1, colors = o.colors || H?.getOptions().colors || [];
+        // One solid arc for a single value; otherwise a needle per category and calculation.
+        o.series = sers.map((s, j) => ({ type: solid ? 'solidgauge' : 'gauge', name: s.name, color: s.color, wrap: false, data: points.map((c, i) => pt(c, s.vals[i], { name: c.label, dial: solid ? undefined : { backgroundColor: colors[(j * points.length + i) % colors.length] } })), dataLabels: { enabled: solid, formatter: labelOf, borderWidth: 0, y: -24, style: { fontSize: '1.4em' } } }));
         return prune(o);
     }
     if (f === 'bubbles') {
-        o.plotOptions.packedbubble = { minSize: '30%', maxSize: '120%', layoutAlgorithm: { splitSeries: false, gravitationalConstant: 0.02, enableSimulation: false }, dataLabels: { enabled: true, format: '{point.name}' } };
-        o.series = sers.map(s => ({ type: 'packedbubble', name: s.name, color: s.color, visible: s.visible, data: s.vals.map((v, i) => pt(points[i], undefined, { name: points[i].label, value: v })) }));
+        o.plotOptions.packedbubble = { minSize: '30%', maxSize: '120%', layoutAlgorithm: { splitSeries: !!split, gravitationalConstant: 0.02, enableSimulation: false }, dataLabels: { enabled: true, format: '{point.name}' } };
+        const bubble = (s, r) => pt(rows[r], undefined, { name: split?.[r] ?? rows[r].label, value: s.vals[r] });
+        // With a split, each category is a cluster of bubbles named by the split values.
+        o.series = split
+            ? cats.map((c, k) => ({ type: 'packedbubble', name: c.label, data: rows.flatMap((_, r) => ci[r] === k ? [bubble(first, r)] : []) }))
+            : sers.map(s => ({ type: 'packedbubble', name: s.name, color: s.color, visible: s.visible, data: s.vals.map((_, r) => bubble(s, r)) }));
         return prune(o);
     }
     // Cartesian and polar kinds.
@@ -130,7 +136,7 @@ export function buildOptions(model) {
     o.xAxis = { ...axis(p.xAxis), type: undefined, categories: points.map(c => c.label) };
     o.yAxis = yAxes;
     o.plotOptions.series.stacking = { normal: 'normal', stack: 'normal', percent: 'percent' }[p.stacking] || (['stacked', 'force', 'apolar'].includes(f) ? 'normal' : undefined);
-    const typeOf = s => s.t !== 'automatic' && TYPES[s.t] || (s.j && ['columnline', 'dual'].includes(f) ? 'line' : s.j && f === 'combo' ? 'spline' : TYPES[f] || 'column');
+    const typeOf = s => s.t !== 'automatic' && TYPES[s.t] || (s.j && ['columnline', 'dual'].includes(f) ? 'line' : s.j && (f === 'combo' || f === 'musical') ? 'spline' : TYPES[f] || 'column');
     const dataLabels = s => ({ enabled: !!(s.labels || p.showDataLabels || f === 'labeledline' || f === 'labeledcolumns'), formatter: labelOf });
     o.series = sers.map(s => ({ type: typeOf(s), name: s.name, yAxis: yAxes.length > 1 ? (f === 'dual' && s.j ? 1 : s.yAxis) : 0, color: s.color, visible: s.visible, dataLabels: dataLabels(s), data: s.vals.map((y, i) => pt(points[i], y)) }));
     if (f === 'spider' || f === 'apolar') {
@@ -211,6 +217,7 @@ export function destroy(containerId) {
     const state = live.get(containerId);
     if (!state) return;
     clearInterval(state.timer);
-    state.charts.forEach(chart => chart.destroy());
+    // With data sorting on, Highcharts removes each point after a delay, when the chart is gone.
+    state.charts.forEach(chart => { chart.series.forEach(s => s.options.dataSorting = undefined); chart.destroy(); });
     live.delete(containerId);
 }

@@ -174,7 +174,7 @@ internal static class AnalyticsChartDataValidation
 
     /// <summary>
     /// Returns a message in the UI language, or null when the frame fits the chart. Tables, AI
-    /// insights and empty frames are never rejected, and checking stops at the first failure.
+    /// insights, grouped tables and empty frames are never rejected, and checking stops at the first failure.
     /// </summary>
     internal static string? Error(
         AnalyticsChartKind kind,
@@ -182,7 +182,7 @@ internal static class AnalyticsChartDataValidation
         AnalyticsChartPresentation presentation,
         int? queryValueStartIndex = null)
     {
-        if (kind == AnalyticsChartKind.Table || kind == AnalyticsChartKind.AiInsights || frame.Rows.Count == 0)
+        if (kind == AnalyticsChartKind.Table || kind == AnalyticsChartKind.AiInsights || kind == AnalyticsChartKind.SummaryTable || frame.Rows.Count == 0)
         {
             return null;
         }
