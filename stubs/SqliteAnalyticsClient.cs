@@ -147,10 +147,12 @@ public sealed class SqliteAnalyticsClient : IAnalyticsClient, IDisposable
             relationships.AddRange(Read(Command("SELECT \"from\", \"table\", \"to\" FROM pragma_foreign_key_list($t)", name),
                 r => new AnalyticsRelationship(id, r.GetString(0), new(Schema, r.GetString(1)), r.GetString(2))));
         }
-        return new(tables, relationships, null, MaximumRows);
+        // A provider is a lookup table that names codes: its key is the table name.
+        var providers = tables.Where(t => t.Columns.Any(c => c.Name == "code") && t.Columns.Any(c => c.Name == "name")).Select(t => t.Id.Name).ToList();
+        return new(tables, relationships, providers, MaximumRows);
     }
 
-    /// <summary>Code → label of a saved mapping (Arabic labels under an Arabic UI culture); null for none or a provider.</summary>
+    /// <summary>Code → label of a saved mapping (Arabic labels under an Arabic UI culture); null for none.</summary>
     private Dictionary<string, string>? Labels(AnalyticsCatalog catalog, AnalyticsReferenceLabel? label)
     {
         var arabic = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "ar";
@@ -160,6 +162,8 @@ public sealed class SqliteAnalyticsClient : IAnalyticsClient, IDisposable
             foreach (var value in label.Values) values[value.Value] = arabic && !string.IsNullOrEmpty(value.LabelAr) ? value.LabelAr : value.Label;
             return values;
         }
+        if (label is { Kind: AnalyticsReferenceLabelKind.Provider, ProviderKey: { } provider })
+            label = label with { Kind = AnalyticsReferenceLabelKind.ReferenceTable, LookupTable = new(Schema, provider), KeyColumn = "code", LabelColumn = "name", LabelColumnAr = "name_ar", Scope = [] };
         if (label is not { Kind: AnalyticsReferenceLabelKind.ReferenceTable, LookupTable: { } lookup }) return null;
         if (label.KeyColumn is null || label.LabelColumn is null) throw new AnalyticsClientException("Choose the key and label columns.");
         var scope = new QueryScope(catalog, _connection.CreateCommand());

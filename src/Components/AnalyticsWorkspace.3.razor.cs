@@ -320,6 +320,7 @@ public partial class AnalyticsWorkspace : ComponentBase
         foreach (var table in FilteredTables)
         {
             builder.OpenElement(28, "option");
+            builder.SetKey(table.Id.Key);
             builder.AddAttribute(29, "value", table.Id.Key);
             builder.AddContent(30, table.DisplayName);
             if (_isAdvancedMode)
@@ -1722,6 +1723,7 @@ public partial class AnalyticsWorkspace : ComponentBase
     {
         builder.OpenRegion(sequence);
         builder.OpenElement(0, "option");
+        builder.SetKey(value);
         builder.AddAttribute(1, "value", value);
         builder.AddContent(2, text);
         builder.CloseElement();

@@ -284,6 +284,8 @@ public partial class AnalyticsWorkspace
             // The builder is filled before the query runs; if a later step fails, the loaded chart
             // stays in the builder and only the error is shown.
             LoadChartIntoBuilder(chart);
+            ChartId = id;
+            await ChartIdChanged.InvokeAsync(id);
             await LoadReplacementFieldsAsync();
             // Runs the saved query as stored, not one rebuilt from the builder.
             var frame = await AnalyticsClient.QueryAsync(chart.Query);

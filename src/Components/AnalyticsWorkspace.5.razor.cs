@@ -50,16 +50,16 @@ public partial class AnalyticsWorkspace : ComponentBase
         // They now use a first-class Category/Bar dimension with a separate summary value.
         // Show legacy rows honestly without recreating the broken single-row bar query.
         _legacyMetricCategory = chart.Kind == AnalyticsChartKind.MetricComparison &&
-            selections.FirstOrDefault() is { Calculation: AnalyticsCalculation.Count };
+            selections.FirstOrDefault() is { Calculation: AnalyticsCalculation.None };
         // LEGACY: Before the first-class design, Card and Gauge were aggregate results grouped
         // by the measure expression. Represent that shape honestly while exposing the new
         // value-only design for edited or re-saved charts.
         _legacyOverallMetric = chart.Kind is AnalyticsChartKind.Card or AnalyticsChartKind.Gauge &&
-            selections.FirstOrDefault() is not { Calculation: AnalyticsCalculation.Count };
-        // A scatter saved with two Count selections first is treated as the older relationship
+            selections.FirstOrDefault() is not { Calculation: AnalyticsCalculation.None };
+        // A scatter saved with two grouping selections first is treated as the older relationship
         // layout.
         _legacyForceRelationship = chart.Kind == AnalyticsChartKind.Scatter &&
-            selections.Take(2).Count(static selection => selection.Calculation == AnalyticsCalculation.Count) == 2;
+            selections.Take(2).Count(static selection => selection.Calculation == AnalyticsCalculation.None) == 2;
         // Cleared before the branches, so fields the chosen branch leaves unset do not keep the
         // previous chart's values.
         _splitFieldKey = string.Empty;
@@ -155,9 +155,12 @@ public partial class AnalyticsWorkspace : ComponentBase
         _activeSection     = "data";
         _chartSearch       = string.Empty;
         _selectedChartId   = null;
+        ChartId            = null;
         _chartTitle        = Text("New analysis", "تحليل جديد");
         _chartKind         = AnalyticsChartKind.Bar;
         ResetBuilderForSource();
+        // Started without awaiting; `default` is Guid.Empty, as the callback is EventCallback<Guid>.
+        _ = ChartIdChanged.InvokeAsync(default);
     }
 
     /* ────────────────────────── joins ────────────────────── */

@@ -207,6 +207,10 @@ public partial class AnalyticsWorkspace
             _frame = frame;
             ResetPreviewDrill();
             await LoadChartListAsync(saved.Id).ConfigureAwait(true);
+            ChartId = saved.Id;
+            // ChartIdChanged fires before OnSaved, so a parent handling OnSaved sees the new id.
+            await ChartIdChanged.InvokeAsync(saved.Id);
+            await OnSaved.InvokeAsync();
         }
         catch (Exception exception) { _error = exception.Message; }
         finally { _savingChart = false; }

@@ -145,6 +145,45 @@ public class WorkspaceJobsTests : BunitContext
         Assert.Equal("New analysis", cut.Find("#analytics-title").GetAttribute("value"));
     }
 
+    [Theory]
+    [InlineData("KeyNumber")]
+    [InlineData("Gauge")]
+    public void CountChartReopensAsSaved(string kind)
+    {
+        var cut = Builder("t0|status");
+        cut.Find("#analytics-chart-kind").Change(kind);
+        cut.Find("#analytics-value").Change("");
+        if (kind == "Gauge") cut.Find("#analytics-gauge-maximum").Change("40");
+        cut.Find("#analytics-title").Input("Count");
+        Run(cut);
+        var preview = kind == "Gauge" ? Model(cut).GetRawText() : cut.Find(".analytics-kpi").TextContent;
+        Button(cut, "Save chart").Click();
+        cut.WaitForState(() => _client.GetChartsAsync().Result.Count == 1);
+
+        Button(cut, "New chart").Click();
+        cut.Find("select[aria-label='Saved chart']").Change(_client.GetChartsAsync().Result.Single().Id.ToString());
+        cut.WaitForAssertion(() => Assert.Equal("Count", cut.Find("#analytics-title").GetAttribute("value")));
+        Assert.Equal(kind == "Gauge", cut.FindAll("#analytics-category").Count == 1);
+        Run(cut);
+        Assert.Empty(cut.FindAll(".analytics-alert"));
+        Assert.Equal(preview, kind == "Gauge" ? Model(cut).GetRawText() : cut.Find(".analytics-kpi").TextContent);
+    }
+
+    [Fact]
+    public void BoundChartIdAndOnSavedAreTold()
+    {
+        var ids = new List<Guid>();
+        var saves = 0;
+        var cut = Builder("t0|status", p => p.Add(x => x.ChartIdChanged, id => ids.Add(id)).Add(x => x.OnSaved, () => saves++));
+        Run(cut);
+        Button(cut, "Save chart").Click();
+        cut.WaitForAssertion(() => Assert.Equal(1, saves));
+        var id = _client.GetChartsAsync().Result.Single().Id;
+        Button(cut, "New chart").Click();
+        cut.Find("select[aria-label='Saved chart']").Change(id.ToString());
+        cut.WaitForAssertion(() => Assert.Equal([id, Guid.Empty, id], ids));
+    }
+
     [Fact]
     public async Task HierarchyDrillGoesDownAndBack()
     {
@@ -189,12 +228,18 @@ public class WorkspaceJobsTests : BunitContext
     [Theory]
     [InlineData("ReferenceTable", "Cancelled", "Shipped")]
     [InlineData("ValueList", "C", "Sent")]
+    [InlineData("Provider", "Cancelled", "Shipped")]
     public void ReferenceLabelsNameCodesInThePreview(string kind, string first, string last)
     {
         var cut = Builder("t0|status");
         Run(cut);
         var editor = cut.FindComponent<AnalyticsReferenceLabelEditor>();
         editor.FindAll("select")[1].Change("status");
+        if (kind == "Provider")
+        {
+            editor.FindAll("select")[2].Change(kind);
+            editor.FindAll("select")[3].Change("order_statuses");
+        }
         if (kind == "ValueList")
         {
             editor.FindAll("select")[2].Change(kind);
@@ -233,9 +278,9 @@ public class WorkspaceJobsTests : BunitContext
         Assert.Equal(["C", "P", "S"], Categories(cut));
     }
 
-    private Cut Builder(string category)
+    private Cut Builder(string category, Action<ComponentParameterCollectionBuilder<AnalyticsWorkspace>>? parameters = null)
     {
-        var cut = Render<AnalyticsWorkspace>(p => p.Add(x => x.Title, "Charts"));
+        var cut = Render<AnalyticsWorkspace>(p => { p.Add(x => x.Title, "Charts"); parameters?.Invoke(p); });
         cut.WaitForAssertion(() => cut.Find("#analytics-start-table").Change("main.orders"));
         cut.Find("#analytics-chart-kind").Change("Column");
         cut.Find("#analytics-category").Change(category);
