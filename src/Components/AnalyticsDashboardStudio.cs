@@ -306,6 +306,7 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
     private static string ControlKindName(AnalyticsFilterControlKind kind) => kind switch
     {
         AnalyticsFilterControlKind.SearchableList => Text("Searchable value list", "قائمة قيم قابلة للبحث"),
+        AnalyticsFilterControlKind.SingleChoice => Text("Single choice", "اختيار واحد"),
         AnalyticsFilterControlKind.DateRange => Text("Date range & shortcuts", "نطاق تاريخ واختصارات"),
         AnalyticsFilterControlKind.NumberRange => Text("Number range", "نطاق أرقام"),
         AnalyticsFilterControlKind.SpecificCondition => Text("Specific condition", "شرط محدد"),

@@ -316,6 +316,33 @@ public class DashboardJobsTests : BunitContext
         Assert.Equal(2, _spy.Queries.Count);
     }
 
+    [Fact]
+    public async Task EscapeInAListInMoreFiltersClosesOnlyThatList()
+    {
+        var cut = await OpenSales(Stored("Status", "status", AnalyticsFieldType.Text) with { Placement = AnalyticsFilterPlacement.More });
+        Button(cut, "More filters 1").Click();
+        Filter(cut, "Status").QuerySelector("button")!.Click();
+        Tick(cut, "Status", "S");
+        Filter(cut, "Status").QuerySelector(".analytics-value-option input")!.KeyDown(Key.Escape);
+
+        Assert.Empty(cut.FindAll(".analytics-value-option"));
+        Assert.Equal(["Status"], Labels(cut, ".analytics-more-filters"));
+        Button(cut, "Apply filters").Click();
+        cut.WaitForAssertion(() => Assert.Equal(["Status: S ×"], Chips(cut)));
+    }
+
+    [Fact]
+    public async Task ControlKindsForATextFieldAreNamedOnce()
+    {
+        var cut = await OpenSales();
+        Button(cut, "Edit dashboard").Click();
+        Button(cut, "+ Add shared filter").Click();
+        cut.Find("#analytics-dashboard-filter-field").Change(cut.Find("#analytics-dashboard-filter-field option[value$='|status']").GetAttribute("value"));
+        var names = cut.FindAll("#analytics-dashboard-filter-control-kind option").Select(option => option.TextContent).ToArray();
+        Assert.Equal(names.Distinct(), names);
+        Assert.Contains("Single choice", names);
+    }
+
     private static void Act(Cut cut, string filter, string action) => cut.FindAll(".analytics-dashboard-filter-control")
         .Single(control => control.QuerySelector(".analytics-filter-input > label")?.TextContent == filter).QuerySelectorAll("button")
         .First(button => button.TextContent.Trim() == action || button.GetAttribute("aria-label") == action).Click();
