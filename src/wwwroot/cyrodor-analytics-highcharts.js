@@ -112,7 +112,7 @@ export function buildOptions(model) {
     }
     if (f === 'gauge') {
         o.pane = { center: ['50%', '75%'], size: '130%', startAngle: -90, endAngle: 90, background: { innerRadius: '60%', outerRadius: '100%', shape: 'arc' } };
-        o.yAxis = { ...axis(p.yAxis), min: p.gaugeMinimum ?? 0, max: p.gaugeMaximum ?? undefined, lineWidth: 0, gridLineWidth: 0, minorTickInterval: null, tickAmount: 2, labels: { y: 16 } };
+        o.yAxis = { ...axis(p.yAxis), min: p.gaugeMinimum ?? 0, max: p.gaugeMaximum ?? undefined, lineWidth: 0, gridLineWidth: 0, minorTickInterval: null, tickPositions: [p.gaugeMinimum ?? 0, p.gaugeMaximum], labels: { y: 16 } };
         const solid = sers.length === 1 && points.length === 1, colors = o.colors || H?.getOptions().colors || [];
         // One solid arc for a single value; otherwise a needle per category and calculation.
         o.series = sers.map((s, j) => ({ type: solid ? 'solidgauge' : 'gauge', name: s.name, color: s.color, wrap: false, data: points.map((c, i) => pt(c, s.vals[i], { name: c.label, dial: solid ? undefined : { backgroundColor: colors[(j * points.length + i) % colors.length] } })), dataLabels: { enabled: solid, formatter: labelOf, borderWidth: 0, y: -24, style: { fontSize: '1.4em' } } }));
@@ -135,7 +135,7 @@ export function buildOptions(model) {
     yAxes.forEach((a, n) => a.plotLines = refs(n, yAxes.length - 1));
     o.xAxis = { ...axis(p.xAxis), type: undefined, categories: points.map(c => c.label) };
     o.yAxis = yAxes;
-    o.plotOptions.series.stacking = { normal: 'normal', stack: 'normal', percent: 'percent' }[p.stacking] || (['stacked', 'force', 'apolar'].includes(f) ? 'normal' : undefined);
+    o.plotOptions.series.stacking = { normal: 'normal', stack: 'normal', percent: 'percent' }[p.stacking] || (['stacked', 'force'].includes(f) ? 'normal' : undefined);
     const typeOf = s => s.t !== 'automatic' && TYPES[s.t] || (s.j && ['columnline', 'dual'].includes(f) ? 'line' : s.j && (f === 'combo' || f === 'musical') ? 'spline' : TYPES[f] || 'column');
     const dataLabels = s => ({ enabled: !!(s.labels || p.showDataLabels || f === 'labeledline' || f === 'labeledcolumns'), formatter: labelOf });
     o.series = sers.map(s => ({ type: typeOf(s), name: s.name, yAxis: yAxes.length > 1 ? (f === 'dual' && s.j ? 1 : s.yAxis) : 0, color: s.color, visible: s.visible, dataLabels: dataLabels(s), data: s.vals.map((y, i) => pt(points[i], y)) }));
@@ -144,16 +144,28 @@ export function buildOptions(model) {
         Object.assign(yAxes[0], { gridLineInterpolation: f === 'spider' ? 'polygon' : undefined, lineWidth: 0, min: p.yAxis?.minimum ?? 0 });
         o.plotOptions.series = { ...o.plotOptions.series, pointPlacement: 'on', groupPadding: 0, pointPadding: 0 };
     }
+    // A spider web draws a line per category over the calculations as spokes.
+    if (f === 'spider') [o.xAxis.categories, o.series] = [sers.map(s => s.name), points.map((c, i) => ({ type: 'line', name: c.label, dataLabels: dataLabels({}), data: sers.map(s => pt(c, s.vals[i])) }))];
+    // Advanced polar: a ring of bubbles sized by the calculation per series, and a caption comparing the series' totals.
+    if (f === 'apolar') {
+        Object.assign(yAxes[0], { min: 0, max: sers.length + 1, tickInterval: 1, labels: { enabled: false } });
+        o.tooltip.pointFormat = '{series.name}: <b>{point.z}</b>';
+        o.series = sers.map((s, k) => ({ type: 'bubble', name: s.name, color: s.color, visible: s.visible, data: s.vals.map((z, i) => pt(points[i], k + 1, { x: i, z })) }));
+        o.caption = { text: sers.map(s => [s.name, s.vals.reduce((t, v) => t + (v ?? 0), 0)]).sort((a, b) => b[1] - a[1]).map(([n, t]) => `${n}: ${fmt(t)}`).join(' · ') };
+    }
     if (f === 'sparkline') {
         o.xAxis.visible = false;
         yAxes[0].visible = false;
+        o.chart.height = 40;
+        o.credits = { enabled: false };
     }
     if (f === 'bullet') {
         o.plotOptions.bullet = { pointPadding: 0.25, borderWidth: 0, targetOptions: { width: '140%' } };
         o.series = [{ type: 'bullet', name: first.name, color: first.color, dataLabels: dataLabels(first), data: points.map((c, i) => pt(c, first.vals[i], { target: sers[1]?.vals[i] ?? undefined })) }];
     }
     if (f === 'barrace') {
-        const frames = (split ? [...new Set(split)] : [null]).map(v => ({ label: v, data: rows.flatMap((c, r) => split && split[r] !== v ? [] : [pt(c, first.vals[r], { name: c.label })]) }));
+        // Every step holds each category once, so sorting by name never adds a point.
+        const frames = (split ? [...new Set(split)] : [null]).map(v => ({ label: v, data: cats.map((c, k) => pt(c, first.vals[rows.findIndex((_, r) => ci[r] === k && (!split || split[r] === v))] ?? null, { name: c.label })) }));
         o.xAxis = { ...o.xAxis, type: 'category', categories: undefined };
         o.series = [{ type: 'bar', name: first.name, color: first.color, colorByPoint: true, dataLabels: { ...dataLabels(first), enabled: true }, dataSorting: { enabled: true, matchByName: true }, data: frames.at(-1).data }];
         if (split) o.subtitle.text = frames.at(-1).label;
@@ -181,8 +193,10 @@ export function render(containerId, model, dotNetRef) {
     const o = buildOptions(model), { _master: master, _race: race } = o, state = { charts: [] };
     delete o._master;
     delete o._race;
-    const play = race?.length > 1 && model.presentation?.animate !== false;
-    if (play) [o.series[0].data, o.subtitle.text] = [race[0].data, race[0].label];
+    const steps = race?.length > 1, play = steps && model.presentation?.animate !== false;
+    // Highcharts writes into the point objects it is given, so each step is drawn from a copy.
+    const copy = i => race[i].data.map(d => ({ ...d })), at = play ? 0 : race?.length - 1;
+    if (steps) [o.series[0].data, o.subtitle.text] = [copy(at), race[at].label];
     if (dotNetRef) Object.assign(o.plotOptions.series, { cursor: 'pointer', point: { events: { click() { const c = this.options.custom; if (c) dotNetRef.invokeMethodAsync('OnPointSelected', c); } } } });
     live.set(containerId, state);
     el.replaceChildren();
@@ -201,15 +215,29 @@ export function render(containerId, model, dotNetRef) {
         };
         state.charts.push(H.chart(detail, o), H.chart(overview, master));
     }
-    else state.charts.push(MAPS[familyOf(model.kind)] ? H.mapChart(el, o) : H.chart(el, o));
-    if (play) {
-        let i = 1;
-        state.timer = setInterval(() => {
-            const frame = race[i++], chart = state.charts[0];
-            chart.series[0].setData(frame.data, true, { duration: 600 });
-            chart.setSubtitle({ text: frame.label });
-            if (i === race.length) clearInterval(state.timer);
-        }, 1200);
+    // A sparkline is a table: a row per calculation with its name and a small trend line.
+    else if (familyOf(model.kind) === 'sparkline') {
+        const table = el.appendChild(document.createElement('table'));
+        table.className = 'analytics-sparklines';
+        for (const s of o.series) { const row = table.insertRow(); row.insertCell().textContent = s.name; state.charts.push(H.chart(row.insertCell(), { ...o, series: [s] })); }
+    }
+    else {
+        const box = steps ? el.appendChild(document.createElement('div')) : el;
+        if (steps) box.style.height = el.clientHeight - 40 + 'px';
+        state.charts.push(MAPS[familyOf(model.kind)] ? H.mapChart(box, o) : H.chart(box, o));
+    }
+    // Bar race: a play/pause button and a slider over the steps.
+    if (steps) {
+        const bar = el.appendChild(document.createElement('div')), button = bar.appendChild(document.createElement('button')), slider = bar.appendChild(document.createElement('input')), chart = state.charts[0];
+        bar.className = 'analytics-race';
+        Object.assign(slider, { type: 'range', min: 0, max: race.length - 1, value: at });
+        button.type = 'button';
+        const show = i => { slider.value = i; chart.series[0].setData(copy(i), true, { duration: 600 }); chart.setSubtitle({ text: race[i].label }); };
+        const pause = () => { clearInterval(state.timer); state.timer = null; button.textContent = '▶'; };
+        const start = () => { if (+slider.value === race.length - 1) show(0); button.textContent = '❚❚'; state.timer = setInterval(() => +slider.value < race.length - 1 ? show(+slider.value + 1) : pause(), 1200); };
+        button.onclick = () => state.timer ? pause() : start();
+        slider.oninput = () => { pause(); show(+slider.value); };
+        play ? start() : pause();
     }
 }
 

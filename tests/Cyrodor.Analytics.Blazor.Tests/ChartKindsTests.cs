@@ -48,7 +48,7 @@ public class ChartKindsTests : BunitContext
     [InlineData(Sankey, "From,To,Orders", 2, "sankey|sa,my|links sa>S:1,my>C:2|Orders=1,2")]
     [InlineData(Gauge, "Amount", 0, "gauge|T|overall|Amount=5")]
     [InlineData(Bullet, "Country,Actual,Target", 1, "bullet|sa,my|Actual=5,7;Target=1,2")]
-    [InlineData(SpiderWeb, "Country,Amount", 1, "spiderweb|sa,my|Amount=5,7")]
+    [InlineData(SpiderWeb, "Country,Amount,Quantity", 1, "spiderweb|sa,my|Amount=5,7;Quantity=1,2")]
     [InlineData(ForceBars, "Country,Gain,Loss", 1, "forcebars|sa,my|Gain=5,7;Loss=1,2")]
     public void ChartFamilySendsKindCategoriesAndSeries(AnalyticsChartKind kind, string columns, int start, string expected)
     {

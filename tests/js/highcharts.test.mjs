@@ -40,7 +40,7 @@ test('each family draws its own Highcharts shape', () => {
     const shape = (kind, o, p) => { const r = buildOptions(model(kind, o, p)); return r.series.map(s => `${s.type}:${s.data?.length ?? 0}`).join(' ') + (r.chart.polar ? ' polar' : '') + (r.chart.map ? ' ' + r.chart.map : ''); };
     assert.equal(shape('pie', one), 'pie:2');
     assert.equal(shape('donut', { ...one, splitCategories: ['S', 'C'] }), 'pie:2 pie:2');
-    assert.equal(shape('spiderweb', one), 'line:2 polar');
+    assert.equal(shape('spiderweb', one), 'line:1 line:1 polar');
     assert.equal(shape('gauge', one, { gaugeMaximum: 10 }), 'gauge:2');
     assert.equal(shape('bullet'), 'bullet:2');
     assert.equal(shape('packedbubbles', { ...one, splitCategories: ['S', 'C'] }), 'packedbubble:1 packedbubble:1');
@@ -50,7 +50,6 @@ test('each family draws its own Highcharts shape', () => {
     assert.equal(shape('dualaxes'), 'column:2 line:2');
     assert.equal(buildOptions(model('bullet')).series[0].data[1].target, 2);
     assert.equal(buildOptions(model('logarithmicline', one)).yAxis[0].type, 'logarithmic');
-    assert.deepEqual(buildOptions(model('barrace', { ...one, splitCategories: ['2024', '2025'] }))._race.map(f => f.label), ['2024', '2025']);
     assert.ok(buildOptions(model('masterdetail', one))._master);
 });
 
@@ -61,4 +60,17 @@ test('every point carries the clicked category label and raw key', () => {
     const sankey = buildOptions(model('sankey', { ...one, relationships: [{ from: 'sa', to: 'S', weight: 5, categoryIndex: 0, fromLabel: 'Saudi Arabia', toLabel: 'Shipped' }] }));
     assert.deepEqual(custom(sankey), [keys[0]]);
     assert.deepEqual(sankey.series[0].nodes.map(n => n.name), ['Saudi Arabia', 'Shipped']);
+});
+
+test('gauge, bar race, sparkline, advanced polar and spider web draw what the workspace says', () => {
+    const three = { categories: ['Saudi Arabia', 'Malaysia', 'Saudi Arabia'], categoryValues: ['sa', 'my', 'sa'], splitCategories: ['S', 'S', 'C'], series: [series('Amount', [5, 7, 9])] };
+    assert.deepEqual(buildOptions(model('gauge', {}, { gaugeMaximum: 30 })).yAxis.tickPositions, [0, 30]);
+    assert.deepEqual(buildOptions(model('barrace', three))._race.map(f => [f.label, f.data.map(d => `${d.name}:${d.y}`)]), [['S', ['Saudi Arabia:5', 'Malaysia:7']], ['C', ['Saudi Arabia:9', 'Malaysia:null']]]);
+    const spark = buildOptions(model('sparkline'));
+    assert.deepEqual([spark.series.map(s => s.name), spark.chart.height], [['Amount', 'Quantity'], 40]);
+    const polar = buildOptions(model('advancedpolar', three));
+    assert.deepEqual(polar.series.map(s => [s.type, s.name, s.data.map(d => `${d.x}/${d.y}/${d.z}`).join(' ')]), [['bubble', 'S', '0/1/5 1/1/7'], ['bubble', 'C', '0/2/9 1/2/null']]);
+    assert.deepEqual([polar.plotOptions.series.stacking, polar.caption.text], [undefined, 'S: 12.00 · C: 9.00']);
+    const spider = buildOptions(model('spiderweb'));
+    assert.deepEqual([spider.xAxis.categories, spider.series.map(s => [s.name, s.data.map(d => d.y)])], [['Amount', 'Quantity'], [['Saudi Arabia', [5, 1]], ['Malaysia', [7, 2]]]]);
 });

@@ -198,7 +198,7 @@ internal static class AnalyticsChartDataValidation
         var maxSeries = kind switch
         {
             AnalyticsChartKind.Number or AnalyticsChartKind.Funnel or AnalyticsChartKind.WaterfallChart
-                or AnalyticsChartKind.RadarChart or AnalyticsChartKind.PieChart or AnalyticsChartKind.DonutChart
+                or AnalyticsChartKind.PieChart or AnalyticsChartKind.DonutChart
                 or AnalyticsChartKind.SemiCirclePieChart or AnalyticsChartKind.PolarPieChart
                 or AnalyticsChartKind.AnimatedPieChart or AnalyticsChartKind.RiskHeatMap
                 or AnalyticsChartKind.WordCloud or AnalyticsChartKind.BarRaceChart
