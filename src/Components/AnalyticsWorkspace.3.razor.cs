@@ -217,8 +217,16 @@ public partial class AnalyticsWorkspace : ComponentBase
         AddOption(builder, 22, string.Empty, FilteredCharts.Any()
             ? Text("Choose a saved chart", "اختر رسماً محفوظاً")
             : Text("No matching saved charts", "لا توجد رسوم محفوظة مطابقة"));
+        builder.OpenRegion(23);
         foreach (var chart in FilteredCharts)
-            AddOption(builder, 23, chart.Id, LocalizedName(chart.Name, chart.NameAr));
+        {
+            builder.OpenElement(0, "option");
+            builder.SetKey(chart.Id);
+            builder.AddAttribute(1, "value", chart.Id);
+            builder.AddContent(2, LocalizedName(chart.Name, chart.NameAr));
+            builder.CloseElement();
+        }
+        builder.CloseRegion();
         builder.CloseElement();
         builder.OpenElement(24, "button");
         builder.AddAttribute(25, "type", "button");
@@ -1723,7 +1731,6 @@ public partial class AnalyticsWorkspace : ComponentBase
     {
         builder.OpenRegion(sequence);
         builder.OpenElement(0, "option");
-        builder.SetKey(value);
         builder.AddAttribute(1, "value", value);
         builder.AddContent(2, text);
         builder.CloseElement();
