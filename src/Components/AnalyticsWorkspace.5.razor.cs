@@ -53,8 +53,9 @@ public partial class AnalyticsWorkspace : ComponentBase
             selections.FirstOrDefault() is { Calculation: AnalyticsCalculation.None };
         // LEGACY: Before the first-class design, Card and Gauge were aggregate results grouped
         // by the measure expression. Represent that shape honestly while exposing the new
-        // value-only design for edited or re-saved charts.
-        _legacyOverallMetric = chart.Kind is AnalyticsChartKind.Card or AnalyticsChartKind.Gauge &&
+        // value-only design for edited or re-saved charts. Funnel and Pyramid charts saved with
+        // overall totals have the same shape and reopen with that scope.
+        _legacyOverallMetric = chart.Kind is AnalyticsChartKind.Card or AnalyticsChartKind.Gauge or AnalyticsChartKind.Funnel or AnalyticsChartKind.Pyramid &&
             selections.FirstOrDefault() is not { Calculation: AnalyticsCalculation.None };
         // A scatter saved with two grouping selections first is treated as the older relationship
         // layout.

@@ -148,15 +148,17 @@ public class WorkspaceJobsTests : BunitContext
     [Theory]
     [InlineData("KeyNumber")]
     [InlineData("Gauge")]
+    [InlineData("Pie")]
     public void CountChartReopensAsSaved(string kind)
     {
         var cut = Builder("t0|status");
         cut.Find("#analytics-chart-kind").Change(kind);
         cut.Find("#analytics-value").Change("");
         if (kind == "Gauge") cut.Find("#analytics-gauge-maximum").Change("40");
+        if (kind == "Pie") cut.Find("#analytics-metric-scope").Change("overall");
         cut.Find("#analytics-title").Input("Count");
         Run(cut);
-        var preview = kind == "Gauge" ? Model(cut).GetRawText() : cut.Find(".analytics-kpi").TextContent;
+        var preview = kind == "KeyNumber" ? cut.Find(".analytics-kpi").TextContent : Model(cut).GetRawText();
         Button(cut, "Save chart").Click();
         cut.WaitForState(() => _client.GetChartsAsync().Result.Count == 1);
 
@@ -166,7 +168,7 @@ public class WorkspaceJobsTests : BunitContext
         Assert.Equal(kind == "Gauge", cut.FindAll("#analytics-category").Count == 1);
         Run(cut);
         Assert.Empty(cut.FindAll(".analytics-alert"));
-        Assert.Equal(preview, kind == "Gauge" ? Model(cut).GetRawText() : cut.Find(".analytics-kpi").TextContent);
+        Assert.Equal(preview, kind == "KeyNumber" ? cut.Find(".analytics-kpi").TextContent : Model(cut).GetRawText());
     }
 
     [Fact]
