@@ -11,15 +11,3 @@ global using global::Microsoft.AspNetCore.Components.Web;
 global using static global::Microsoft.AspNetCore.Components.Web.RenderMode;
 global using global::Microsoft.JSInterop;
 global using global::Cyrodor.Analytics.Blazor;
-
-namespace Cyrodor.Analytics.Blazor
-{
-    /// <summary>
-    /// Empty type in the project namespace. The global usings above apply to every file in this
-    /// assembly, not just to this class.
-    /// </summary>
-    public class _Imports
-    {
-        protected void Execute() { }
-    }
-}
