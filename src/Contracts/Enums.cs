@@ -1,7 +1,7 @@
 namespace Cyrodor.Analytics.Contracts;
 
-// The files name several members by more than one name: each meaning is declared once and its
-// other names are aliases of it (`Alias = Member`), so every caller reaches the same value.
+// Several members go by more than one name: each meaning is declared once and its other names
+// are aliases of it (`Alias = Member`), so every caller reaches the same value.
 
 /// <summary>
 /// The 34 kinds of the picker (numbered in its order), each on one line with its other names.
