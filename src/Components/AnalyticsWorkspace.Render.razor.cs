@@ -10,15 +10,10 @@ namespace Cyrodor.Analytics.Blazor.Components;
 
 public partial class AnalyticsWorkspace : ComponentBase
 {
-
-
     /// <summary>
     /// This is an alias and label pair used to choose which earlier table a join starts from.
     /// </summary>
     private sealed record TableAliasOption(string Alias, string Label);
-
-
-
 
     private sealed class DrillLevelEditor
     {
@@ -29,8 +24,6 @@ public partial class AnalyticsWorkspace : ComponentBase
         public Guid Id { get; } = Guid.NewGuid();
         public string FieldKey { get; set; } = "";
     }
-
-
 
     [Parameter] public Guid? ChartId { get; set; }
     [Parameter] public EventCallback<Guid> ChartIdChanged { get; set; }
@@ -54,21 +47,12 @@ public partial class AnalyticsWorkspace : ComponentBase
     private int _referenceLabelVersion;
     private readonly Dictionary<Guid, string?> _catalogFieldKindOverrides = new();
 
-
-
     /// <summary>
     /// The catalog has to load before anything else renders. The builder stays in its loading or
     /// error state until then.
     /// </summary>
     protected override async Task OnInitializedAsync() =>
         await LoadCatalogAsync();
-
-
-
-
-
-
-
 
     /// <summary>
     /// Clearing the preview also empties the Back history. After a new chart, a chart load or a

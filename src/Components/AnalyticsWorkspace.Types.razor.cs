@@ -26,7 +26,6 @@ public partial class AnalyticsWorkspace
         public List<FilterEditor> Filters { get; set; } = [];
     }
 
-
     private sealed record ReplacementFieldOption(string Key, string Label, AnalyticsFieldRef Field);
     private sealed record FieldOption(
         string Key,
@@ -39,7 +38,6 @@ public partial class AnalyticsWorkspace
         AnalyticsFieldRef Reference,
         AnalyticsTable Table,
         AnalyticsColumn Column);
-
 
     private sealed record RelatedTableOption(
         AnalyticsTable Table,
