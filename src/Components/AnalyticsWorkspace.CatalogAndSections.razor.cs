@@ -10,8 +10,7 @@ public partial class AnalyticsWorkspace
 {
     private async Task ReferenceLabelsChangedAsync()
     {
-        var catalog = await AnalyticsClient.GetCatalogAsync();
-        _catalog = catalog;
+        _catalog = await AnalyticsClient.GetCatalogAsync();
         // Cleared so series filter labels are resolved again from the new catalog.
         _seriesFilterLabels.Clear();
         // Bumping the version changes the key of every series filter input, forcing each to
@@ -195,8 +194,7 @@ public partial class AnalyticsWorkspace
         _error = null;
         try
         {
-            var catalog = await AnalyticsClient.GetCatalogAsync();
-            _catalog = catalog;
+            _catalog = await AnalyticsClient.GetCatalogAsync();
             // An empty catalog leaves the key empty, so SourceTable is null and the builder has no
             // default category.
             _sourceTableKey = _catalog.Tables.FirstOrDefault()?.Id.Key ?? string.Empty;
@@ -288,8 +286,7 @@ public partial class AnalyticsWorkspace
             await ChartIdChanged.InvokeAsync(id);
             await LoadReplacementFieldsAsync();
             // Runs the saved query as stored, not one rebuilt from the builder.
-            var frame = await AnalyticsClient.QueryAsync(chart.Query);
-            _frame = frame;
+            _frame = await AnalyticsClient.QueryAsync(chart.Query);
         }
         catch (Exception exc)
         {

@@ -229,8 +229,7 @@ public partial class AnalyticsWorkspace
         {
             await AnalyticsClient.DeleteChartAsync(_selectedChartId.Value);
             NewChart();
-            chartId = null;
-            await LoadChartListAsync(chartId).ConfigureAwait(true);
+            await LoadChartListAsync().ConfigureAwait(true);
         }
         catch (Exception exception) { _error = exception.Message; }
         finally { _savingChart = false; }
