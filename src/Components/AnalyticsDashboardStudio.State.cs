@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Cyrodor.Analytics.Contracts;
+using Cyrodor.Analytics.Core.DashboardFilters;
 using Cyrodor.Analytics.Core.Drilldown;
 using System.Globalization;
 
@@ -25,7 +26,7 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
         if (_catalog is null)
             return Text("Connections unavailable", "الارتباطات غير متاحة");
         // Several targets can point at the same chart, so charts are counted by distinct item id.
-        int count = Cyrodor.Analytics.Core.DashboardFilters.AnalyticsDashboardFilterEngine
+        int count = AnalyticsDashboardFilterEngine
             .ResolveTargets(filter, CurrentChartQueries(), _catalog)
             .Select(target => target.DashboardItemId)
             .Distinct()
@@ -81,7 +82,7 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
                 Mode = filter.Mode,
                 FieldType = filter.FieldType,
                 Operator = filter.Operator,
-                ControlKind = Cyrodor.Analytics.Core.DashboardFilters.AnalyticsDashboardFilterSelectionHelper.GetControlKind(filter),
+                ControlKind = AnalyticsDashboardFilterSelectionHelper.GetControlKind(filter),
                 Placement = filter.Placement
             };
             foreach (var target in filter.Targets)
@@ -212,7 +213,7 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
         _dotNetReference?.Dispose();
     }
 
-    private Cyrodor.Analytics.Core.DashboardFilters.AnalyticsDashboardFieldOption? ResolveField(Guid itemId, string key)
+    private AnalyticsDashboardFieldOption? ResolveField(Guid itemId, string key)
         => AllDashboardFields().FirstOrDefault(field =>
             field.DashboardItemId == itemId && field.Key == key);
 

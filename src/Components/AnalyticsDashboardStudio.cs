@@ -58,7 +58,7 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
     {
         _automaticFilters.Clear();
         if (_catalog is null) return;
-        _automaticFilters.AddRange(AnalyticsDashboardFilterDiscovery.Discover(SavedChartQueries(), _catalog!));
+        _automaticFilters.AddRange(AnalyticsDashboardFilterDiscovery.Discover(SavedChartQueries(), _catalog));
     }
     private static bool IsArabic => CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "ar";
     /// <summary>
@@ -69,7 +69,7 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
 
     private IReadOnlyList<AnalyticsDashboardFilter> MainDashboardFilters => _catalog is null
         ? []
-        : AnalyticsDashboardFilterDiscovery.MainFilters([.. VisibleDashboardFilters], SavedChartQueries(), _catalog!);
+        : AnalyticsDashboardFilterDiscovery.MainFilters([.. VisibleDashboardFilters], SavedChartQueries(), _catalog);
 
     private IReadOnlyList<AnalyticsDashboardFilter> MoreDashboardFilters
     {
