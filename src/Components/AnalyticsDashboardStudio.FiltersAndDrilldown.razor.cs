@@ -51,8 +51,7 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
         try
         {
             await EnsureCatalogAsync();
-            var firstOption = EasyFilterOptions.FirstOrDefault();
-            _filterEditor = DashboardFilterEditor.Create(firstOption);
+            _filterEditor = DashboardFilterEditor.Create(EasyFilterOptions.FirstOrDefault());
             _filterDialogError = null;
             _showFilterDialog = true;
             _focusDialogInput = true;

@@ -386,8 +386,5 @@ public partial class AnalyticsDashboardFilterInput : ComponentBase, IAsyncDispos
     }
 
     private Task EnabledChangedAsync(ChangeEventArgs args)
-    {
-        var selection = Selection with { Enabled = args.Value is true };
-        return ChangeAsync(selection);
-    }
+        => ChangeAsync(Selection with { Enabled = args.Value is true });
 }
