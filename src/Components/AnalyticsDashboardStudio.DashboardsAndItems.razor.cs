@@ -250,11 +250,11 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
         _loadingFrames = false;
         _items.Remove(item); _frames.Remove(item.Id); _itemErrors.Remove(item.Id);
         _drillStates.Remove(item.Id);
-        // The removed chart is dropped from every filter's targets, and a single-chart filter left
+        // The removed chart is dropped from every filter's targets, and a Chart-mode filter left
         // with no target is removed.
         var updatedFilters = _dashboardFilters
             .Select(filter => filter with { Targets = filter.Targets.Where(target => target.DashboardItemId != item.Id).ToList() })
-            .Where(filter => filter.Mode != AnalyticsDashboardFilterMode.SingleChart || filter.Targets.Count > 0)
+            .Where(filter => filter.Mode != AnalyticsDashboardFilterMode.Chart || filter.Targets.Count > 0)
             .ToList();
         // Selections of filters that no longer exist are dropped from both the pending and applied
         // sets.
@@ -386,9 +386,9 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
     private IEnumerable<AnalyticsDashboardFieldOption> FieldsForItem(Guid itemId)
     {
         var available = AllDashboardFields().Where(field => field.DashboardItemId == itemId);
-        // In single-chart mode, fields are limited to the type already chosen for another chart,
+        // In Chart mode, fields are limited to the type already chosen for another chart,
         // so all advanced fields share one type.
-        if (_filterEditor is not { Mode: AnalyticsDashboardFilterMode.SingleChart })
+        if (_filterEditor is not { Mode: AnalyticsDashboardFilterMode.Chart })
             return available;
         var otherType = _filterEditor.AdvancedFields
             .Where(entry => entry.Key != itemId)

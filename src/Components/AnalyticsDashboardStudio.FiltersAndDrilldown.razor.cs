@@ -116,7 +116,7 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
             EasyFilterOptions.FirstOrDefault(option => option.Key == _filterEditor.EasyFieldKey) is { } easyOption &&
             _catalog is not null)
         {
-            var source = new AnalyticsDashboardFilter(_filterEditor.Id, _filterEditor.Name, _filterEditor.NameAr, AnalyticsDashboardFilterMode.AutoMatch, easyOption.Column, easyOption.FieldType, _filterEditor.Operator, [], easyOption.Table, AnalyticsFilterControlKind.Auto, AnalyticsFilterPlacement.Inline);
+            var source = new AnalyticsDashboardFilter(_filterEditor.Id, _filterEditor.Name, _filterEditor.NameAr, AnalyticsDashboardFilterMode.AutoMatch, easyOption.Column, easyOption.FieldType, _filterEditor.Operator, [], easyOption.Table, AnalyticsFilterControlKind.Automatic, AnalyticsFilterPlacement.Inline);
             // Cleared first so picks for charts the match no longer reaches do not survive.
             _filterEditor.AdvancedFields.Clear();
             foreach (var target in AnalyticsDashboardFilterEngine.ResolveTargets(source, CurrentChartQueries(), _catalog))
@@ -457,7 +457,7 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
             AnalyticsFilterOperator.Equals,
             [],
             option.Table,
-            AnalyticsFilterControlKind.Select,
+            AnalyticsFilterControlKind.SingleChoice,
             AnalyticsFilterPlacement.Inline);
         _pointDrillValue = selection.FilterValue;
         _pointDrillLabel = selection.Category;

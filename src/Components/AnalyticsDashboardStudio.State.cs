@@ -31,9 +31,9 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
             .Select(target => target.DashboardItemId)
             .Distinct()
             .Count();
-        // The "no connected charts" warning applies only to Standard mode. Other modes with no
+        // The "no connected charts" warning applies only to AutoMatch mode. Other modes with no
         // targets report "Updates 0 charts".
-        if (count == 0 && filter.Mode == AnalyticsDashboardFilterMode.Standard)
+        if (count == 0 && filter.Mode == AnalyticsDashboardFilterMode.AutoMatch)
             return Text("No connected charts. Update this filter's connections.", "لا توجد رسوم مرتبطة. حدّث ارتباطات عامل التصفية.");
         return Text($"Updates {count} chart{(count == 1 ? string.Empty : "s")}", $"يحدّث {count} من الرسوم");
     }
@@ -50,7 +50,7 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
         public Dictionary<Guid, string> AdvancedFields { get; } = [];
         public AnalyticsFilterOperator Operator { get; set; }
         public AnalyticsFilterControlKind ControlKind { get; set; }
-        public AnalyticsFilterPlacement Placement { get; set; } = AnalyticsFilterPlacement.RibbonOrLayer;
+        public AnalyticsFilterPlacement Placement { get; set; } = AnalyticsFilterPlacement.Automatic;
 
         /// <summary>
         /// An item with no advanced field yields an empty key, not null.
@@ -272,7 +272,7 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
         => kind switch
         {
             AnalyticsChartKind.Table => Text("Table", "جدول"),
-            AnalyticsChartKind.KeyMetric => Text("Key number", "رقم رئيسي"),
+            AnalyticsChartKind.KeyNumber => Text("Key number", "رقم رئيسي"),
             AnalyticsChartKind.Column => Text("Columns", "أعمدة"),
             AnalyticsChartKind.Bar => Text("Bars", "أشرطة"),
             AnalyticsChartKind.Line => Text("Line", "خطي"),

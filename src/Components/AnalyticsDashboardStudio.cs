@@ -120,7 +120,7 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
     private void MovePinnedFilter(AnalyticsDashboardFilter filter, int offset)
     {
         if (!_editing || ViewerBusy || offset is not (-1 or 1)) return;
-        var pinned = _dashboardFilters.Where(candidate => candidate.Placement == AnalyticsFilterPlacement.Pinned).ToList();
+        var pinned = _dashboardFilters.Where(candidate => candidate.Placement == AnalyticsFilterPlacement.Main).ToList();
         var index = pinned.FindIndex(candidate => candidate.Id == filter.Id);
         // This is a no-op for an unpinned filter, or when the first pinned filter moves up or the
         // last moves down.

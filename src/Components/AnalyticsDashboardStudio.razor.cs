@@ -185,7 +185,7 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
 
                 // Auto filters that discovery placed in the main row can be sent to More
                 // explicitly.
-                if (filter.Placement == AnalyticsFilterPlacement.Auto
+                if (filter.Placement == AnalyticsFilterPlacement.Automatic
                     && MainDashboardFilters.Any(item => item.Id == filter.Id))
                 {
                     builder.OpenElement(61, "button");
@@ -266,8 +266,8 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
         || _drillStates.Count > 0;
 
     private static bool IsValuelessFilter(AnalyticsFilterOperator filterOperator) =>
-        filterOperator is AnalyticsFilterOperator.IsBlank
-            or AnalyticsFilterOperator.IsNotBlank;
+        filterOperator is AnalyticsFilterOperator.IsEmpty
+            or AnalyticsFilterOperator.IsNotEmpty;
 
     private static bool IsActiveFilter(
         AnalyticsDashboardFilter filter,
@@ -277,14 +277,14 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
             values.GetValueOrDefault(filter.Id) ?? new(null, null, null, null, null, false));
 
     /// <summary>
-    /// Any mode other than Filter and Expand gets the linked-chart hint.
+    /// Any mode other than Filter and Hierarchy gets the linked-chart hint.
     /// </summary>
     private static string DrillHint(AnalyticsDrilldownMode mode) => mode switch
     {
         AnalyticsDrilldownMode.Filter => Text(
             "Select a point to filter matching charts on this dashboard.",
             "اختر نقطة لتصفية الرسوم المرتبطة في هذه اللوحة."),
-        AnalyticsDrilldownMode.Expand => Text(
+        AnalyticsDrilldownMode.Hierarchy => Text(
             "Select a point to explore the next level. Use Back to return.",
             "اختر نقطة لاستكشاف المستوى التالي. استخدم رجوع للعودة."),
         _ => Text(
@@ -440,7 +440,7 @@ public partial class AnalyticsDashboardStudio : ComponentBase, IAsyncDisposable
         _filterSelections.Clear();
         foreach (AnalyticsDashboardFilter filter in _dashboardFilters)
         {
-            // IsBlank and IsNotBlank filters start with the final flag set because they need no
+            // IsEmpty and IsNotEmpty filters start with the final flag set because they need no
             // value. Every other filter starts empty.
             _filterSelections[filter.Id] = new(
                 null,
