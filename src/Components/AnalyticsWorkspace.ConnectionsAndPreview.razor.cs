@@ -366,7 +366,7 @@ public partial class AnalyticsWorkspace
                     };
                     break;
                 }
-                case AnalyticsDrilldownMode.Replacement:
+                case AnalyticsDrilldownMode.ReplaceChart:
                 {
                     if (drilldown.ReplacementChartId is not { } chartId ||
                         drilldown.ReplacementFilterField is null) return;
@@ -380,7 +380,7 @@ public partial class AnalyticsWorkspace
                         replacementChart.Presentation ?? new AnalyticsChartPresentation(), []);
                     break;
                 }
-                case AnalyticsDrilldownMode.CrossFilter:
+                case AnalyticsDrilldownMode.Filter:
                     _previewNotice = Text(
                         "Open this chart in a dashboard to test filtering the other charts.",
                         "افتح هذا الرسم في لوحة معلومات لاختبار تصفية الرسوم الأخرى.");

@@ -258,7 +258,7 @@ public partial class AnalyticsWorkspace
         // Levels are rebuilt on every call. The category is always the first level, followed by
         // each drill level that has a field chosen.
         _presentation.Drilldown.Levels = [];
-        if (_presentation.Drilldown.Mode == AnalyticsDrilldownMode.NextHierarchyLevel && !string.IsNullOrWhiteSpace(_categoryFieldKey))
+        if (_presentation.Drilldown.Mode == AnalyticsDrilldownMode.Hierarchy && !string.IsNullOrWhiteSpace(_categoryFieldKey))
         {
             if (_drillLevels.Count == 0) throw new AnalyticsClientException(Text("Add at least one next level to the drill hierarchy.", "أضف مستوى تالياً واحداً على الأقل إلى التسلسل الهرمي."));
             var category = ResolveField(_categoryFieldKey);

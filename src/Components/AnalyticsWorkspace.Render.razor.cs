@@ -634,16 +634,16 @@ public partial class AnalyticsWorkspace : ComponentBase
         builder.CloseElement();
 
         // Presence and emptiness checks take no operand, so no value control is drawn for them.
-        if (filter.Operator is not (AnalyticsFilterOperator.IsPresent or AnalyticsFilterOperator.IsEmpty))
+        if (filter.Operator is not (AnalyticsFilterOperator.IsNotEmpty or AnalyticsFilterOperator.IsEmpty))
         {
             // Reference fields get the searchable value picker only for equality and set
             // operators. Other operators, such as Contains, fall back to the free-text input.
-            if (IsReferenceFilter(filter) && filter.Operator is (AnalyticsFilterOperator.Equal or AnalyticsFilterOperator.NotEqual or AnalyticsFilterOperator.Any or AnalyticsFilterOperator.NotAny))
+            if (IsReferenceFilter(filter) && filter.Operator is (AnalyticsFilterOperator.Equal or AnalyticsFilterOperator.NotEqual or AnalyticsFilterOperator.In or AnalyticsFilterOperator.NotIn))
             {
                 builder.OpenComponent<AnalyticsDashboardFilterInput>(9);
                 builder.AddComponentParameter(10, "Filter", SeriesFilterControl(filter));
                 // The picker receives both the single Value and the Values list. Equality
-                // operators use one, Any and NotAny the other.
+                // operators use one, In and NotIn the other.
                 builder.AddComponentParameter(11, "Selection", new AnalyticsDashboardFilterSelection(filter.Value, filter.Values, null, null, null, false));
                 builder.AddComponentParameter(12, "SelectionChanged", EventCallback.Factory.Create<AnalyticsDashboardFilterSelection>(this, selection => SetSeriesFilterValue(filter, selection)));
                 builder.AddComponentParameter(13, "SearchValues", new Func<string, int, CancellationToken, Task<AnalyticsFilterValuesPage>>(
@@ -1399,11 +1399,11 @@ public partial class AnalyticsWorkspace : ComponentBase
             builder.AddAttribute(22, "class", "analytics-drilldown-config");
             AddEnumSetting(builder, 23, Text("Click action", "إجراء النقر"), _presentation.Drilldown.Mode,
                 value => _presentation.Drilldown.Mode = value, DrilldownModes, DrilldownModeName);
-            // Each mode shows only the settings it needs. FilterDashboard needs none, so it gets
+            // Each mode shows only the settings it needs. Filter needs none, so it gets
             // just an explanation.
             switch (_presentation.Drilldown.Mode)
             {
-                case AnalyticsDrilldownMode.FilterDashboard:
+                case AnalyticsDrilldownMode.Filter:
                     AddHelpText(builder, 24, Text("Clicking a value filters every compatible chart on the current dashboard. No dashboard-filter setup is required.", "يؤدي النقر على قيمة إلى تصفية كل رسم متوافق في لوحة المعلومات الحالية دون إعداد إضافي."));
                     break;
                 case AnalyticsDrilldownMode.Hierarchy:

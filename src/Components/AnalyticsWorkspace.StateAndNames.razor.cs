@@ -250,8 +250,8 @@ public partial class AnalyticsWorkspace
     {
         AnalyticsDrilldownMode.None => Text("No click action", "بدون إجراء عند النقر"),
         AnalyticsDrilldownMode.Filter => Text("Filter current dashboard", "تصفية لوحة المعلومات الحالية"),
-        AnalyticsDrilldownMode.DrillPath => Text("Drill through a hierarchy", "التعمق عبر تسلسل هرمي"),
-        AnalyticsDrilldownMode.ReplaceCategoryField => Text("Replace with another chart", "الاستبدال برسم آخر"),
+        AnalyticsDrilldownMode.Hierarchy => Text("Drill through a hierarchy", "التعمق عبر تسلسل هرمي"),
+        AnalyticsDrilldownMode.ReplaceChart => Text("Replace with another chart", "الاستبدال برسم آخر"),
         _ => mode.ToString()
     };
 
@@ -272,7 +272,7 @@ public partial class AnalyticsWorkspace
     private string StackingName(AnalyticsStackingMode mode) => mode switch
     {
         AnalyticsStackingMode.None => Text("None", "بدون"),
-        AnalyticsStackingMode.Stack => Text("Stack", "تكديس"),
+        AnalyticsStackingMode.Normal => Text("Stack", "تكديس"),
         AnalyticsStackingMode.Percent => Text("100%", "١٠٠٪"),
         _ => mode.ToString()
     };
@@ -312,8 +312,8 @@ public partial class AnalyticsWorkspace
         AnalyticsFilterOperator.GreaterThanOrEqual => Text("At least", "على الأقل"),
         AnalyticsFilterOperator.LessThan => Text("Less than", "أقل من"),
         AnalyticsFilterOperator.LessThanOrEqual => Text("At most", "على الأكثر"),
-        AnalyticsFilterOperator.IsNull => Text("Is empty", "فارغ"),
-        AnalyticsFilterOperator.IsNotNull => Text("Is not empty", "غير فارغ"),
+        AnalyticsFilterOperator.IsEmpty => Text("Is empty", "فارغ"),
+        AnalyticsFilterOperator.IsNotEmpty => Text("Is not empty", "غير فارغ"),
         AnalyticsFilterOperator.In => Text("Is any of", "أي من"),
         AnalyticsFilterOperator.NotIn => Text("Is none of", "ليس أياً من"),
         _ => filterOperator.ToString()

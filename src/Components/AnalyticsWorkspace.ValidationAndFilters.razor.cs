@@ -68,7 +68,7 @@ public partial class AnalyticsWorkspace
                 "اختر حقلاً مختلفاً للتفصيل."));
         if ((_chartKind is AnalyticsChartKind.Donut or AnalyticsChartKind.MultilevelDonut)
             && !string.IsNullOrWhiteSpace(_splitFieldKey)
-            && _calculation is not (AnalyticsCalculation.Sum or AnalyticsCalculation.RowCount))
+            && _calculation is not (AnalyticsCalculation.Sum or AnalyticsCalculation.Count))
             throw new AnalyticsClientException(Text(
                 "Two-level donuts need a sum or row count so the inner ring can total the slices correctly. Use one level for averages, distinct counts or minimum/maximum.",
                 "تحتاج الحلقات ثنائية المستوى مجموعاً أو عدد صفوف لجمع الشرائح بشكل صحيح. استخدم مستوى واحداً للمتوسط أو العدد المميز أو الحد الأدنى والأقصى."));
